@@ -1,0 +1,23 @@
+using Newtonsoft.Json.Linq;
+
+namespace Zalvario.Meep.Connector.Nvoicepay
+{
+	/// <summary>
+	/// Pending starts at 1, so a default value of 0 matches no named status.
+	/// </summary>
+	internal enum RemoteBatchStatus
+	{
+		Pending = 1,
+		Ready,
+		Invalid,
+		Voided,
+		NotFound
+	}
+
+	internal struct BatchStatusResponse
+	{
+		internal RemoteBatchStatus Status;
+
+		internal JObject Result;
+	}
+}

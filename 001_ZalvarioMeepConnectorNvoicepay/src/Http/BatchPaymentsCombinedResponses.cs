@@ -1,0 +1,9 @@
+namespace Zalvario.Meep.Connector.Nvoicepay.Http
+{
+  class BatchPaymentsCombinedResponses
+  {
+    public GetBatchResponse BatchResponse { get; set; }
+
+    public GetPaymentsResponse PaymentsResponse { get; set;}
+  }
+}
