@@ -1,6 +1,6 @@
 using Newtonsoft.Json.Linq;
 
-namespace Zalvario.Meep.Connector.Nvoicepay
+namespace Zalvario.Meep
 {
 	/// <summary>
 	/// Pending starts at 1, so a default value of 0 matches no named status.
@@ -19,5 +19,7 @@ namespace Zalvario.Meep.Connector.Nvoicepay
 		internal RemoteBatchStatus Status;
 
 		internal JObject Result;
+
+		internal string StringResponse;
 	}
 }

@@ -116,19 +116,19 @@ namespace Zalvario.Meep.Connector.Nvoicepay
 			if (string.IsNullOrWhiteSpace(CorpCountryCode))
 				errorMessages.Add("Vendor " + VendorId + ": primary address Country Code is missing");
 
-			if (string.IsNullOrWhiteSpace(CorpAddressLine1))
+			if (string.IsNullOrWhiteSpace(RemitAddressLine1))
 				errorMessages.Add("Vendor " + VendorId + ": remit-to address Line 1 is missing");
 
-			if (string.IsNullOrWhiteSpace(CorpAddressCity))
+			if (string.IsNullOrWhiteSpace(RemitAddressCity))
 				errorMessages.Add("Vendor " + VendorId + ": remit-to address City is missing");
 
-			if (string.IsNullOrWhiteSpace(CorpAddressState))
+			if (string.IsNullOrWhiteSpace(RemitAddressState))
 				errorMessages.Add("Vendor " + VendorId + ": remit-to address State is missing");
 
-			if (string.IsNullOrWhiteSpace(CorpAddressPostalCode))
+			if (string.IsNullOrWhiteSpace(RemitAddressPostalCode))
 				errorMessages.Add("Vendor " + VendorId + ": remit-to address Zip Code is missing");
 
-			if (string.IsNullOrWhiteSpace(CorpCountryCode))
+			if (string.IsNullOrWhiteSpace(RemitCountryCode))
 				errorMessages.Add("Vendor " + VendorId + ": remit-to address Country Code is missing");
 
 			// Only negative amounts are rejected; a zero amount passes.

@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
-using Zalvario.Meep.Connector.Nvoicepay.RpsClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
