@@ -26,7 +26,7 @@ namespace Zalvario.Meep.Connector.Nvoicepay
         {
             try
             {
-                var config = new Configuration();
+                var config = new Configuration("");
                 if (!config.GetAndValidateConfiguration(connectionString, dbName, out string msg)) throw new Exception(msg);
                 var locations = GetConfiguredLocations(connectionString, dbName);
                 var result = await HttpConnector.GetOutstandingChecksReportAsync(config, locations, fromDate, toDate, cancellationToken, pollingRate).ConfigureAwait(false);
@@ -44,7 +44,7 @@ namespace Zalvario.Meep.Connector.Nvoicepay
         {
             try
             {
-                var config = new Configuration();
+                var config = new Configuration("");
                 if (!config.GetAndValidateConfiguration(connectionString, dbName, out string msg)) throw new Exception(msg);
                 var locations = GetConfiguredLocations(connectionString, dbName);
                 var result = await HttpConnector.GetUnprocessedNvpMastercardTransactionsReportAsync(config, locations, fromDate, toDate, cancellationToken, pollingRate).ConfigureAwait(false);
@@ -63,7 +63,7 @@ namespace Zalvario.Meep.Connector.Nvoicepay
         {
             try
             {
-                var config = new Configuration();
+                var config = new Configuration("");
                 if (!config.GetAndValidateConfiguration(connectionString, dbName, out string msg)) throw new Exception(msg);
                 var locations = GetConfiguredLocations(connectionString, dbName);
                 var result = await HttpConnector.GetVendorPaymentMethodAsync(config, locations, fromDate, toDate, cancellationToken, pollingRate).ConfigureAwait(false);

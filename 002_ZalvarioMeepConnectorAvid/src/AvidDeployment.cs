@@ -111,9 +111,6 @@ namespace Zalvario.Meep.Connector.Avid {
           conx.Open();
         command.CommandText = commandText;
         command.ExecuteNonQuery();
-        // The grant runs before CreateTable, so it only succeeds when the table already exists.
-        command.CommandText = grant;
-        command.ExecuteNonQuery();
       }
 
       commandText
@@ -128,6 +125,11 @@ namespace Zalvario.Meep.Connector.Avid {
         + ", Primary Key Clustered (ServerName, DatabaseName)" + Environment.NewLine
         + ")" + Environment.NewLine;
       CreateTable(conx, AvidConfigurationTable, commandText);
+      // The grant runs after CreateTable, so the table exists on a first deploy too.
+      using (var command = conx.CreateCommand()) {
+        command.CommandText = grant;
+        command.ExecuteNonQuery();
+      }
     } // END method CreateTableAvidConfiguration
 
 

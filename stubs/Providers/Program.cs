@@ -264,6 +264,11 @@ app.MapPost("/rps/actualizePaymentBatch", async (HttpRequest r) =>
     }
 });
 
+app.MapGet("/rps/admin/actualized", () =>
+{
+    lock (state) return Json(new JsonArray(state.Corpay.Values.Where(b => b.Actualized).Select(b => (JsonNode)JsonValue.Create(b.Id)).ToArray()));
+});
+
 Console.WriteLine($"Provider stand-in listening on http://127.0.0.1:{port} (/corpay, /avid, /rps)");
 app.Run();
 

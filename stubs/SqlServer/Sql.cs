@@ -163,6 +163,7 @@ sealed class Parser
             else if (t.Is(")")) depth--;
             else if (t.Is("CASE")) caseDepth++;
             else if (t.Is("END") && caseDepth > 0) caseDepth--;
+            if (kind == "INSERT" && depth == 0 && t.Is("VALUES")) sawSelect = true;
             if (kind == "GRANT" && depth == 0) { if (grantTo) grantDone = true; if (t.Is("TO")) grantTo = true; }
             r.Add(t);
             _p++;

@@ -383,9 +383,11 @@ sealed class TdsConnection
             int n = r[pos++];
             string name = Encoding.Unicode.GetString(r, pos, n * 2);
             pos += n * 2;
-            bool output = (r[pos++] & 1) != 0;
+            byte flags = r[pos++];
             var (type, value) = ReadParam(r, ref pos);
-            pars.Add((name, output, type, value));
+            if ((flags & 2) != 0 && proc == "sp_executesql")
+                throw new TsqlException(8178, $"The parameterized query '({pars[1].Value})' expects the parameter '{name}', which was not supplied.");
+            pars.Add((name, (flags & 1) != 0, type, value));
         }
         if (proc == "sp_executesql")
         {
