@@ -14,7 +14,7 @@ namespace Zalvario.Meep
     {
         public static readonly string GenerateUnappliedRecords = "MEEP_GenerateUnappliedRecords";
         public static readonly string CreateBulkPayment = "MEEP_CreateBulkPayment";
-        public static readonly string GlobalConfigFileName = "MeepGlobalConfig";
+        private static readonly string GlobalConfigFileName = "MeepGlobalConfig";
 
         /// <summary>
         /// Runs sqlText only when the current database has no table of that name.
