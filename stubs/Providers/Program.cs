@@ -33,7 +33,6 @@ string NewToken(HashSet<string> tokens)
     return t;
 }
 async Task<JsonNode> Body(HttpRequest r) => JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync()) ?? new JsonObject();
-string VendorMethod(JsonNode provider, string vendor, string fallback) => provider["VendorPaymentMethods"]?[vendor]?.GetValue<string>() ?? fallback;
 DateTime ParseDate(string s) => DateTime.TryParse(s, CultureInfo.CurrentCulture, DateTimeStyles.None, out var d) ? d : DateTime.Parse(s, CultureInfo.InvariantCulture);
 
 // ---- Corpay/Nvoicepay
@@ -198,7 +197,7 @@ app.MapPost("/avid/api/paymentbatches", async (HttpRequest r) =>
             {
                 PaymentId = batch.Id * 100 + batch.Payments.Count + 1, ExternalId = p.Element("ExternalId").Value, Number = p.Element("Number").Value,
                 Date = DateTime.Parse(p.Element("Date").Value, CultureInfo.InvariantCulture), Amount = decimal.Parse(p.Element("Amount").Value, CultureInfo.InvariantCulture),
-                Vendor = vendor, VendorName = payee.Element("Name1")?.Value, Method = VendorMethod(avid, vendor, "Check")
+                Vendor = vendor, VendorName = payee.Element("Name1")?.Value, Method = State.VendorMethod(avid, vendor, "Check")
             };
             if (new[] { "Line1", "City", "PostalCode" }.Any(e => string.IsNullOrWhiteSpace(remit?.Element(e)?.Value))) payment.Refusal = (101, "The remit-to address is incomplete");
             else if (payment.Amount <= 0) payment.Refusal = (102, "The payment amount must be above zero");
@@ -346,6 +345,8 @@ sealed class State
     public readonly Dictionary<string, Report> Reports = new();
     public readonly Dictionary<int, AvidBatch> Avid = new();
 
+    public static string VendorMethod(JsonNode provider, string vendor, string fallback) => provider["VendorPaymentMethods"]?[vendor]?.GetValue<string>() ?? fallback;
+
     /// <summary>One payment for each reference number of the batch, made once.</summary>
     public List<CorpayPayment> Payments(CorpayBatch b, JsonNode corpay)
     {
@@ -357,7 +358,7 @@ sealed class State
                 PaymentId = $"P{b.Id.Substring(0, 8)}-{n + 1}", Reference = g.Key, Vendor = vendor, VendorName = g.First().GetValueOrDefault("CustomerVendorName", ""),
                 Date = DateTime.Parse(g.First().GetValueOrDefault("ScheduledDate", DateTime.Today.ToString("yyyy-MM-dd")), CultureInfo.InvariantCulture),
                 Amount = g.Sum(i => decimal.Parse(i.GetValueOrDefault("InvoiceAmountToPay", "0"), CultureInfo.InvariantCulture)),
-                Method = corpay["VendorPaymentMethods"]?[vendor]?.GetValue<string>() ?? "PrintCheck"
+                Method = VendorMethod(corpay, vendor, "PrintCheck")
             };
         }).ToList();
     }

@@ -93,7 +93,7 @@ sealed class Translator
         for (int i = from; i < to; i++)
         {
             var t = _t[i];
-            var prev = i > from ? _t[i - 1] : (i > 0 ? _t[i - 1] : null);
+            var prev = i > 0 ? _t[i - 1] : null;
             switch (t.Kind)
             {
                 case K.Var:
@@ -118,7 +118,7 @@ sealed class Translator
                         i = EmitSelect(i, to, sb) - 1;
                         break;
                     }
-                    if (prev != null && prev.Kind == K.Ident && TableLead.Contains(prev.Text) && !t.Is("FROM") && !(prev.Is("TABLE") && false))
+                    if (prev != null && prev.Kind == K.Ident && TableLead.Contains(prev.Text) && !t.Is("FROM"))
                     {
                         var parts = Name(i, out int next);
                         sb.Append(TableSql(parts, out var real));
