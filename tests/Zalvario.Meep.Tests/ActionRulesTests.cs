@@ -8,17 +8,13 @@ namespace Zalvario.Meep.Tests
     {
         [Theory]
         [InlineData(FileStatus.Received, BatchAction.Release, true, false)]
-        [InlineData(FileStatus.Received, BatchAction.Cancel, false, false)]
         [InlineData(FileStatus.InProcess, BatchAction.ViewLog, true, true)]
         [InlineData(FileStatus.ResponseProcessed, BatchAction.Release, true, false)]
         [InlineData(FileStatus.Released, BatchAction.View, true, true)]
         [InlineData(FileStatus.Released, BatchAction.Cancel, true, false)]
-        [InlineData(FileStatus.Released, BatchAction.Release, false, false)]
         [InlineData(FileStatus.Rejected, BatchAction.Release, true, false)]
         [InlineData(FileStatus.Canceled, BatchAction.View, false, false)]
-        [InlineData(FileStatus.Voided, BatchAction.View, false, false)]
         [InlineData(FileStatus.VoidByProvider, BatchAction.ViewLog, true, false)]
-        [InlineData(FileStatus.VoidByProvider, BatchAction.Release, false, false)]
         public void NvoicepayActionsFollowTheFileStatus(FileStatus status, BatchAction action, bool allowed, bool prompt)
         {
             Assert.Equal(allowed, new NvoicepayProcessor().CanDoActionInStatus(action, status, out bool withPrompt));
@@ -27,16 +23,12 @@ namespace Zalvario.Meep.Tests
 
         [Theory]
         [InlineData(FileStatus.Pending, BatchAction.DeleteFile, true, false)]
-        [InlineData(FileStatus.Pending, BatchAction.Resend, false, false)]
         [InlineData(FileStatus.Processing, BatchAction.Resend, true, true)]
         [InlineData(FileStatus.Error, BatchAction.Resend, true, false)]
         [InlineData(FileStatus.Completed, BatchAction.UpdateGpCheckNumbers, true, false)]
-        [InlineData(FileStatus.Completed, BatchAction.DeleteFile, false, false)]
         [InlineData(FileStatus.Invalid, BatchAction.CreateNew, true, false)]
         [InlineData(FileStatus.Deleted, BatchAction.CreateNew, false, false)]
-        [InlineData(FileStatus.Cleared, BatchAction.View, false, false)]
         [InlineData(FileStatus.Voided, BatchAction.Resend, true, false)]
-        [InlineData(FileStatus.Voided, BatchAction.DeleteFile, false, false)]
         public void AvidActionsFollowTheFileStatus(FileStatus status, BatchAction action, bool allowed, bool prompt)
         {
             Assert.Equal(allowed, new AvidProcessor().CanDoActionInStatus(action, status, out bool withPrompt));

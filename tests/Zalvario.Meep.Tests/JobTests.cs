@@ -170,14 +170,14 @@ namespace Zalvario.Meep.Tests
         }
 
         [Fact]
-        public void N10_ActualizationReachesTheOrchestratorAndLogsItsRefusals()
+        public void N10_ReadyBatchIsActualizedInTheBackgroundAndRefusalsAreLogged()
         {
             int fileId = s.NewFile("NVP-OPER", ("INITECH", 9m));
-            Assert.Null(s.Send("Nvoicepay", fileId).Result);
+            var (processor, _) = s.Send("Nvoicepay", fileId);
+            Assert.True(s.Process(processor, fileId, out string message), message);
             var batchId = (string)s.PaymentFileRow(fileId)[2];
-            Assert.True(RPSSharedServiceManager.ActualizePayments(s.CompanyConnectionString, batchId));
             using (var http = new HttpClient())
-                Assert.Contains(batchId, http.GetStringAsync(s.ProviderUrl + "/rps/admin/actualized").Result);
+                Assert.True(StandIns.WaitFor(() => http.GetStringAsync(s.ProviderUrl + "/rps/admin/actualized").Result.Contains(batchId)));
             Assert.True(RPSSharedServiceManager.ActualizePayments(s.CompanyConnectionString, "no-such-batch"));
             Assert.Equal(1, Convert.ToInt32(s.Scalar("select count(*) from MEEP_DiagnosticLog where MEEP_IncidentText = 'Batch no-such-batch is not known.'")));
         }

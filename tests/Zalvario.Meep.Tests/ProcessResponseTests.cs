@@ -1,7 +1,6 @@
 using System.Data.SqlClient;
 using System.Linq;
 using System.Net.Http;
-using System.Threading;
 using Xunit;
 using AvidConfiguration = Zalvario.Meep.Connector.Avid.Configuration;
 using AvidHttp = Zalvario.Meep.Connector.Avid.Http.HttpConnector;
@@ -43,8 +42,7 @@ namespace Zalvario.Meep.Tests
             Assert.False(processor.ProcessResponse(s.ConnectionString, StandIns.Company, fileId, out message));
             Assert.Equal("Running Async", message);
             Assert.False(ConcurrencyController.GetExclusiveAccess(LockKey));
-            Thread.Sleep(500);
-            Assert.False(processor.ProcessResponse(s.ConnectionString, StandIns.Company, fileId, out message));
+            Assert.True(StandIns.WaitFor(() => !processor.ProcessResponse(s.ConnectionString, StandIns.Company, fileId, out message) && message != "Running Async"));
             Assert.Equal("Batch is being processed", s.PaymentFileRow(fileId)[1]);
             Assert.True(ConcurrencyController.GetExclusiveAccess(LockKey));
             ConcurrencyController.ReleaseExclusiveAccess(LockKey);
@@ -59,7 +57,8 @@ namespace Zalvario.Meep.Tests
         {
             int fileId = s.NewFile(checkbook, ("GLOBEX", 10m));
             s.Execute("update MEEP_PaymentFile set MEEP_RemoteBatchIdString = 'no-such-batch', MEEP_FileStatus = @s where MEEP_PmtFileRcdId = @f", ("@s", (int)status), ("@f", fileId));
-            Assert.False(s.Process(StandIns.Create<IPaymentProcessor>(connector), fileId, out _, 6));
+            var processor = StandIns.Create<IPaymentProcessor>(connector);
+            Assert.True(StandIns.WaitFor(() => !processor.ProcessResponse(s.ConnectionString, StandIns.Company, fileId, out _) && (string)s.PaymentFileRow(fileId)[1] == "Batch is not accessible"));
             Assert.Equal(new object[] { (short)status, "Batch is not accessible" }, s.PaymentFileRow(fileId).Take(2));
         }
 

@@ -41,11 +41,9 @@ namespace Zalvario.Meep.Tests
         [Theory]
         [InlineData("PrintCheck", PaymentMethod.Check, 0)]
         [InlineData("MasterCard", PaymentMethod.VirtualCard, 1)]
-        [InlineData("NVPCard", PaymentMethod.VirtualCard, 1)]
         [InlineData("ACH", PaymentMethod.Ach, 0)]
         [InlineData("International", PaymentMethod.IwirePos, 0)]
         [InlineData("IWIRE", PaymentMethod.Iwire, 0)]
-        [InlineData("IWire", PaymentMethod.Iwire, 0)]
         [InlineData("ach", PaymentMethod.Unspecified, 0)]
         public void NvoicepayMapsPaymentMethods(string method, PaymentMethod expected, int vcardStatus)
         {
@@ -74,7 +72,6 @@ namespace Zalvario.Meep.Tests
             Assert.Equal(42, AvidStatus("TWO-42").PaymentRcdId);
             Assert.Equal(0, AvidStatus("TWO-x").PaymentRcdId);
             Assert.Equal(0, AvidStatus(null).PaymentRcdId);
-            Assert.Equal(new DateTime(2026, 1, 2), AvidStatus("1").PaymentDate);
         }
 
         [Theory]

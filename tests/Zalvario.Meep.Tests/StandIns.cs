@@ -23,41 +23,50 @@ namespace Zalvario.Meep.Tests
         public readonly string Root;
         public readonly string DataFolder;
         readonly List<System.Diagnostics.Process> _processes = new List<System.Diagnostics.Process>();
+        readonly string _sqlData;
 
         public StandIns()
         {
-            Root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(Root, "Backend.slnx"))) Root = Path.GetDirectoryName(Root);
-            string configuration = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name;
-            int sqlPort = FreePort(), providerPort = FreePort();
-            string sqlData = Path.Combine(Path.GetTempPath(), "meep-tests-" + Guid.NewGuid().ToString("N"));
-            Start(Path.Combine(Root, "stubs/SqlServer/bin", configuration, "net10.0/SqlServer.dll"), $"{sqlPort} {sqlData}", sqlPort);
-            Start(Path.Combine(Root, "stubs/Providers/bin", configuration, "net10.0/Providers.dll"), providerPort.ToString(), providerPort);
-            ConnectionString = $"Data Source=127.0.0.1,{sqlPort};Initial Catalog=DYNAMICS;User Id=sa;Password=meep;Encrypt=false";
-            ProviderUrl = $"http://127.0.0.1:{providerPort}";
-            Environment.SetEnvironmentVariable("RPS_MIDDLEWARE_URL", ProviderUrl + "/rps");
-
-            DataFolder = Path.Combine(Path.GetDirectoryName(typeof(Deployment).Assembly.Location), "Data");
-            Directory.CreateDirectory(DataFolder);
-            WriteNvoicepayConfig("", "corpay-secret", "FABRIKAM");
-            WriteNvoicepayConfig("EAST", "not-the-secret", "FABRIKAM");
-            File.WriteAllText(Path.Combine(DataFolder, "MeepConfig_Avid_TWO.txt"), $"UserName=avid-user\nPassword=avid-password\nDeveloperToken=avid-developer-token\nBaseUrl={ProviderUrl}/avid\n");
-            File.WriteAllText(Path.Combine(DataFolder, "MeepGlobalConfig_RPSClientConfig.json"), File.ReadAllText(Path.Combine(Root, "example/Data/MeepGlobalConfig_RPSClientConfig.json")));
-
-            using (var conx = Open("master"))
+            try
             {
-                Execute(conx, "create database DYNAMICS");
-                Execute(conx, "create database TWO");
-                conx.ChangeDatabase("DYNAMICS");
-                Execute(conx, File.ReadAllText(Path.Combine(Root, "stubs/gp-system.sql")));
-                conx.ChangeDatabase(Company);
-                foreach (var script in new[] { "stubs/gp-company.sql", "Zalvario.Meep/MeepSchema.sql", "example/sample-data.sql" })
-                    Execute(conx, File.ReadAllText(Path.Combine(Root, script)));
-                Execute(conx, "update MEEP_Company_SETP set MEEP_OutPathPaymentFile = @out, MEEP_InPathProcessedFiles = @in",
-                    ("@out", Path.Combine(sqlData, "payments")), ("@in", Path.Combine(sqlData, "responses")));
+                Root = AppContext.BaseDirectory;
+                while (!File.Exists(Path.Combine(Root, "Backend.slnx"))) Root = Path.GetDirectoryName(Root);
+                string configuration = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name;
+                int sqlPort = FreePort(), providerPort = FreePort();
+                _sqlData = Path.Combine(Path.GetTempPath(), "meep-tests-" + Guid.NewGuid().ToString("N"));
+                Start(Path.Combine(Root, "stubs/SqlServer/bin", configuration, "net10.0/SqlServer.dll"), $"{sqlPort} {_sqlData}", sqlPort);
+                Start(Path.Combine(Root, "stubs/Providers/bin", configuration, "net10.0/Providers.dll"), providerPort.ToString(), providerPort);
+                ConnectionString = $"Data Source=127.0.0.1,{sqlPort};Initial Catalog=DYNAMICS;User Id=sa;Password=meep;Encrypt=false";
+                ProviderUrl = $"http://127.0.0.1:{providerPort}";
+                Environment.SetEnvironmentVariable("RPS_MIDDLEWARE_URL", ProviderUrl + "/rps");
+
+                DataFolder = Path.Combine(Path.GetDirectoryName(typeof(Deployment).Assembly.Location), "Data");
+                Directory.CreateDirectory(DataFolder);
+                WriteNvoicepayConfig("", "corpay-secret", "FABRIKAM");
+                WriteNvoicepayConfig("EAST", "not-the-secret", "FABRIKAM");
+                File.WriteAllText(Path.Combine(DataFolder, "MeepConfig_Avid_TWO.txt"), $"UserName=avid-user\nPassword=avid-password\nDeveloperToken=avid-developer-token\nBaseUrl={ProviderUrl}/avid\n");
+                File.WriteAllText(Path.Combine(DataFolder, "MeepGlobalConfig_RPSClientConfig.json"), File.ReadAllText(Path.Combine(Root, "example/Data/MeepGlobalConfig_RPSClientConfig.json")));
+
+                using (var conx = Open("master"))
+                {
+                    Execute(conx, "create database DYNAMICS");
+                    Execute(conx, "create database TWO");
+                    conx.ChangeDatabase("DYNAMICS");
+                    Execute(conx, File.ReadAllText(Path.Combine(Root, "stubs/gp-system.sql")));
+                    conx.ChangeDatabase(Company);
+                    foreach (var script in new[] { "stubs/gp-company.sql", "Zalvario.Meep/MeepSchema.sql", "example/sample-data.sql" })
+                        Execute(conx, File.ReadAllText(Path.Combine(Root, script)));
+                    Execute(conx, "update MEEP_Company_SETP set MEEP_OutPathPaymentFile = @out, MEEP_InPathProcessedFiles = @in",
+                        ("@out", Path.Combine(_sqlData, "payments")), ("@in", Path.Combine(_sqlData, "responses")));
+                }
+                foreach (var connector in new[] { "Nvoicepay", "Avid" })
+                    Assert.True(Create<IDeployment>(connector).CreateResources(CompanyConnectionString, out string message), message);
             }
-            foreach (var connector in new[] { "Nvoicepay", "Avid" })
-                Assert.True(Create<IDeployment>(connector).CreateResources(CompanyConnectionString, out string message), message);
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         public string CompanyConnectionString => new SqlConnectionStringBuilder(ConnectionString) { InitialCatalog = Company }.ToString();
@@ -82,24 +91,40 @@ namespace Zalvario.Meep.Tests
         {
             var process = System.Diagnostics.Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {arguments}") { RedirectStandardOutput = true, UseShellExecute = false });
             _processes.Add(process);
-            for (int i = 0; i < 300; i++)
+            bool listening = WaitFor(() =>
             {
                 try
                 {
-                    using (new TcpClient("127.0.0.1", port)) return;
+                    using (new TcpClient("127.0.0.1", port)) return true;
                 }
                 catch (SocketException)
                 {
-                    Thread.Sleep(100);
+                    return false;
                 }
+            });
+            if (!listening) throw new Exception("The stand-in did not start: " + dll);
+        }
+
+        /// <summary>Polls until the condition holds, for at most 30 s.</summary>
+        public static bool WaitFor(Func<bool> condition)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline) return false;
+                Thread.Sleep(100);
             }
-            throw new Exception("The stand-in did not start: " + dll);
+            return true;
         }
 
         public void Dispose()
         {
             foreach (var process in _processes)
+            {
                 process.Kill(true);
+                process.WaitForExit();
+            }
+            if (Directory.Exists(_sqlData)) Directory.Delete(_sqlData, true);
         }
 
         /// <summary>The connector's class that implements T, found as the host finds it.</summary>
@@ -188,15 +213,12 @@ namespace Zalvario.Meep.Tests
         }
 
         /// <summary>Calls ProcessResponse on a timer until it reports the response processed.</summary>
-        public bool Process(IPaymentProcessor processor, int fileId, out string message, int ticks = 12)
+        public bool Process(IPaymentProcessor processor, int fileId, out string message)
         {
-            message = "";
-            for (int tick = 0; tick < ticks; tick++)
-            {
-                if (processor.ProcessResponse(ConnectionString, Company, fileId, out message)) return true;
-                Thread.Sleep(100);
-            }
-            return false;
+            string last = "";
+            bool processed = WaitFor(() => processor.ProcessResponse(ConnectionString, Company, fileId, out last));
+            message = last;
+            return processed;
         }
 
         public object[] PaymentFileRow(int fileId) => Rows("select MEEP_FileStatus, MEEP_StatusMessage, MEEP_RemoteBatchIdString, MEEP_ResponseFileName, MEEP_RemoteBatchId from MEEP_PaymentFile where MEEP_PmtFileRcdId = @f", ("@f", fileId))[0];

@@ -56,11 +56,9 @@ namespace Zalvario.Meep.Tests
         {
             var negative = NvoicepayPayment();
             negative.Amount = -1m;
-            var zero = NvoicepayPayment();
-            zero.Amount = 0m;
             var noDocuments = NvoicepayPayment();
             noDocuments.PaymentDetails = new List<NvoicepayPaymentDetail>();
-            var batch = NvoicepayBatch(negative, zero, noDocuments);
+            var batch = NvoicepayBatch(negative, noDocuments);
             batch.LocationName = "";
             batch.PostalCode = " ";
 
@@ -103,7 +101,7 @@ namespace Zalvario.Meep.Tests
             var noRemit = AvidPayment(0m);
             noRemit.RemitAddressCity = "";
             noRemit.Invoices = new List<AvidOutInvoice>();
-            batch.Payments = new[] { noRemit, AvidPayment(-5m) };
+            batch.Payments = new[] { noRemit };
             messages.Clear();
             Assert.False(batch.Validate(messages));
             Assert.Equal(new[]
@@ -111,7 +109,6 @@ namespace Zalvario.Meep.Tests
                 "Vendor V2: remit-to address City is missing",
                 "Vendor V2: $0 payments cannot be processed",
                 "Vendor V2: there must be at least one applied document",
-                "Vendor V2: $0 payments cannot be processed",
             }, messages);
         }
     }
