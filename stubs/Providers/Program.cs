@@ -118,12 +118,6 @@ app.MapPost("/corpay/admin/voidBatch", (string id) =>
     return Results.Ok("voided");
 });
 
-app.MapPost("/corpay/admin/processCard", (string paymentId) =>
-{
-    lock (state) state.ProcessedCards.Add(paymentId);
-    return Results.Ok("processed");
-});
-
 foreach (var (path, kind) in new[] { ("requestOutstandingChecksReport", "OutstandingChecks"), ("RequestUnprocessedNVPMastercardTransactionsReport", "UnprocessedNvpMastercardTransactions"), ("requestVendorPaymentMethod", "VendorPaymentMethod") })
 {
     app.MapPost("/corpay/api/Reports/" + path, async (HttpRequest r) =>
@@ -159,7 +153,7 @@ app.MapPost("/corpay/api/Reports/getReport", async (HttpRequest r) =>
         IEnumerable<JsonNode> rows = report.Kind switch
         {
             "OutstandingChecks" => all.Where(p => p.Method == "PrintCheck" && p.Date >= report.From.Date && p.Date <= report.To.Date).Select(p => p.ToJson()),
-            "UnprocessedNvpMastercardTransactions" => all.Where(p => p.Method == "MasterCard" && !state.ProcessedCards.Contains(p.PaymentId)).Select(p => p.ToJson()),
+            "UnprocessedNvpMastercardTransactions" => all.Where(p => p.Method == "MasterCard").Select(p => p.ToJson()),
             _ => all.GroupBy(p => p.Vendor).Select(g => (JsonNode)new JsonObject { ["CustomerVendorID"] = g.Key, ["CustomerVendorName"] = g.First().VendorName, ["PaymentMethod"] = g.First().Method })
         };
         return Json(new JsonObject { ["reportID"] = report.Id, ["reportType"] = report.Kind, ["rows"] = new JsonArray(rows.ToArray()) });
@@ -340,7 +334,7 @@ sealed class AvidPayment
 
 sealed class State
 {
-    public readonly HashSet<string> CorpayTokens = new(), AvidTokens = new(), ProcessedCards = new();
+    public readonly HashSet<string> CorpayTokens = new(), AvidTokens = new();
     public readonly Dictionary<string, CorpayBatch> Corpay = new();
     public readonly Dictionary<string, Report> Reports = new();
     public readonly Dictionary<int, AvidBatch> Avid = new();

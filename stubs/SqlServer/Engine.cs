@@ -14,7 +14,6 @@ sealed class TsqlException : Exception
 sealed class Scope
 {
     public readonly Dictionary<string, (SqlType Type, object Value)> Vars = new(StringComparer.OrdinalIgnoreCase);
-    public bool Returned;
 }
 
 sealed class ResultSet
@@ -50,10 +49,8 @@ sealed class Engine : IDisposable
         _db.Open();
         _db.CreateCollation("TSQL", (x, y) => string.Compare(x.TrimEnd(), y.TrimEnd(), StringComparison.OrdinalIgnoreCase));
         _db.CreateFunction("getdate", () => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture));
-        _db.CreateFunction<string, object, object>("tsql_convert", (t, v) => Convert(t, v, null));
-        _db.CreateFunction<string, object, long?, object>("tsql_convert", (t, v, s) => Convert(t, v, s));
+        _db.CreateFunction<string, object, long, object>("tsql_convert", (t, v, s) => Convert(t, v));
         _db.CreateFunction<string, long, string>("tsql_left", (s, n) => s == null ? null : s.Substring(0, (int)Math.Min(n, s.Length)));
-        _db.CreateFunction<string, long?>("tsql_len", s => s?.TrimEnd().Length);
         Attach("master");
         LoginDb = CurrentDb = Database(string.IsNullOrWhiteSpace(loginDb) ? "master" : loginDb);
     }
@@ -62,19 +59,16 @@ sealed class Engine : IDisposable
 
     public void Reset() => CurrentDb = LoginDb;
 
-    static object Convert(string type, object v, long? style)
+    /// <summary>
+    /// CONVERT between datetime and text in style 101 (mm/dd/yyyy), the only one that the
+    /// program uses.
+    /// </summary>
+    static object Convert(string type, object v)
     {
-        var t = SqlType.Parse(type) ?? SqlType.String;
         if (v == null || v is DBNull) return null;
-        if (t.Kind == SqlKind.DateTime)
-        {
-            var s = v as string;
-            DateTime d = style == 101 && s != null ? DateTime.ParseExact(s.Trim(), "MM/dd/yyyy", CultureInfo.InvariantCulture) : (DateTime)t.Convert(v);
-            return d.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
-        }
-        if (t.IsText && style != null && v is string ds && DateTime.TryParse(ds, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt))
-            return style switch { 101 => dt.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 103 => dt.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), 112 => dt.ToString("yyyyMMdd", CultureInfo.InvariantCulture), _ => dt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) };
-        return SqlType.ToSqlite(t.Convert(v));
+        var inv = CultureInfo.InvariantCulture;
+        if (SqlType.Parse(type).IsText) return DateTime.Parse((string)v, inv).ToString("MM/dd/yyyy", inv);
+        return DateTime.ParseExact(((string)v).Trim(), "MM/dd/yyyy", inv).ToString("yyyy-MM-dd HH:mm:ss.fff", inv);
     }
 
     void Attach(string name)
@@ -158,11 +152,7 @@ sealed class Engine : IDisposable
 
     void Run(List<Stmt> list, Scope sc)
     {
-        foreach (var s in list)
-        {
-            if (sc.Returned) return;
-            Run(s, sc);
-        }
+        foreach (var s in list) Run(s, sc);
     }
 
     void Run(Stmt s, Scope sc)
@@ -194,7 +184,7 @@ sealed class Engine : IDisposable
                     RowCount = 1;
                 }
                 break;
-            case "EXEC": case "EXECUTE": Exec(t, sc); break;
+            case "EXEC": Exec(t, sc); break;
             case "CREATE":
                 if (t[1].Is("TABLE")) CreateTable(t, sc);
                 else if (t[1].Is("DATABASE")) CreateDatabase(t[2].Text);
@@ -208,8 +198,6 @@ sealed class Engine : IDisposable
                 CurrentDb = Database(t[1].Text);
                 Out?.DatabaseChanged(CurrentDb, old2);
                 break;
-            case "RETURN": sc.Returned = true; break;
-            case "PRINT": case "COMMIT": case "ROLLBACK": case "BEGIN": break;
             default: throw new TsqlException(102, $"Incorrect syntax near '{t[0].Text}'.");
         }
     }
@@ -390,7 +378,6 @@ sealed class Engine : IDisposable
             type = "TR";
             var parentName = tr.Name(i + 1, out int j);
             parent = parentName[^1];
-            if (t[j].Is("INSTEAD")) j++;
             events = string.Join(",", t.GetRange(j + 1, asAt - j - 1).Where(x => x.IsName).Select(x => x.Up));
         }
         else
@@ -410,7 +397,7 @@ sealed class Engine : IDisposable
         cmd.ExecuteNonQuery();
     }
 
-    sealed record ProcParam(string Name, SqlType Type, bool Output, List<Tok> Default);
+    sealed record ProcParam(string Name, SqlType Type);
 
     /// <summary>
     /// Runs a procedure of the current database (or of the database its name gives) with
@@ -437,9 +424,7 @@ sealed class Engine : IDisposable
         {
             var p = decl[i];
             var arg = args.FirstOrDefault(a => a.Name != null && a.Name.Equals(p.Name, StringComparison.OrdinalIgnoreCase));
-            object value = arg.Name != null ? arg.Value
-                : i < args.Count && args[i].Name == null ? args[i].Value
-                : p.Default != null ? Scalar(p.Default, 0, p.Default.Count, scope) : null;
+            object value = arg.Name != null ? arg.Value : i < args.Count && args[i].Name == null ? args[i].Value : null;
             scope.Vars[p.Name] = (p.Type, SqlType.ToSqlite(value) is DBNull ? null : SqlType.ToSqlite(value));
         }
         var saveDb = CurrentDb;
@@ -458,14 +443,8 @@ sealed class Engine : IDisposable
         {
             int j = i + 1, d = 0;
             while (j < t.Count && !(d == 0 && t[j].Is(","))) { if (t[j].Is("(")) d++; if (t[j].Is(")")) d--; j++; }
-            var part = t.GetRange(i, j - i);
-            bool output = part.Any(x => x.Is("OUTPUT") || x.Is("OUT"));
-            int eq = part.FindIndex(x => x.Is("="));
-            int typeEnd = eq >= 0 ? eq : part.FindIndex(x => x.Is("OUTPUT") || x.Is("OUT"));
-            if (typeEnd < 0) typeEnd = part.Count;
-            var type = SqlType.Parse(string.Join("", part.GetRange(1, typeEnd - 1).Select(x => x.Text)));
-            List<Tok> def = eq >= 0 ? part.GetRange(eq + 1, part.Count - eq - 1).Where(x => !x.Is("OUTPUT") && !x.Is("OUT")).ToList() : null;
-            list.Add(new ProcParam(part[0].Text, type, output, def));
+            var part = t.GetRange(i, j - i).Where(x => !x.Is("OUTPUT")).ToList();
+            list.Add(new ProcParam(part[0].Text, SqlType.Parse(string.Join("", part.Skip(1).Select(x => x.Text)))));
             i = j + 1;
         }
         return list;
@@ -482,25 +461,14 @@ sealed class Engine : IDisposable
         var tr = new Translator(this, t);
         var name = tr.Name(1, out int i);
         var args = new List<(string, object)>();
-        var outputs = new List<(string Param, string Var)>();
         while (i < t.Count)
         {
             int j = i, d = 0;
             while (j < t.Count && !(d == 0 && t[j].Is(","))) { if (t[j].Is("(")) d++; if (t[j].Is(")")) d--; j++; }
-            string pname = null;
-            int s = i;
-            if (j - i >= 3 && t[i].Kind == K.Var && t[i + 1].Is("=")) { pname = t[i].Text; s = i + 2; }
-            int e = j;
-            if (t[e - 1].Is("OUTPUT") || t[e - 1].Is("OUT")) { e--; if (t[s].Kind == K.Var) outputs.Add((pname ?? "#" + args.Count, t[s].Text)); }
-            args.Add((pname, Scalar(t, s, e, sc)));
+            args.Add((null, Scalar(t, i, j, sc)));
             i = j + 1;
         }
-        var result = CallProcedure(string.Join(".", name), args);
-        foreach (var (param, var) in outputs)
-        {
-            var value = param.StartsWith("#") ? result.Values.ElementAt(int.Parse(param.Substring(1))) : result[param];
-            sc.Vars[var] = (sc.Vars.TryGetValue(var, out var old) ? old.Type : value.Type, value.Value);
-        }
+        CallProcedure(string.Join(".", name), args);
     }
 
     // ---- DDL

@@ -90,8 +90,8 @@ sealed class Parser
 {
     static readonly HashSet<string> Starters = new(StringComparer.OrdinalIgnoreCase)
     {
-        "SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "IF", "ELSE", "BEGIN", "END", "EXEC", "EXECUTE",
-        "CREATE", "ALTER", "DROP", "GRANT", "USE", "RETURN", "PRINT", "COMMIT", "ROLLBACK", "TRUNCATE"
+        "SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "IF", "ELSE", "BEGIN", "END", "EXEC",
+        "CREATE", "ALTER", "DROP", "GRANT", "USE"
     };
 
     readonly List<Tok> _t;
@@ -120,7 +120,7 @@ sealed class Parser
     {
         while (Peek() != null && Peek().Is(";")) _p++;
         var t = Peek();
-        if (t.Is("BEGIN") && !(Peek(1)?.Is("TRAN") == true || Peek(1)?.Is("TRANSACTION") == true))
+        if (t.Is("BEGIN"))
         {
             _p++;
             var body = ParseList(true);
@@ -173,8 +173,6 @@ sealed class Parser
 
     bool Allowed(string kind, Tok t, List<Tok> sofar, ref bool sawSelect, ref bool sawSet, bool grantDone)
     {
-        var prev = sofar.Count > 0 ? sofar[^1] : null;
-        if (t.Is("SELECT") && prev != null && (prev.Is("UNION") || prev.Is("ALL") || prev.Is("EXCEPT") || prev.Is("INTERSECT"))) return true;
         switch (kind)
         {
             case "INSERT":

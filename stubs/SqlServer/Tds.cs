@@ -67,11 +67,7 @@ sealed class TokenWriter : IResults
         {
             case SqlKind.Int: _w.Write((byte)0x26); _w.Write((byte)4); break;
             case SqlKind.SmallInt: _w.Write((byte)0x26); _w.Write((byte)2); break;
-            case SqlKind.TinyInt: _w.Write((byte)0x26); _w.Write((byte)1); break;
-            case SqlKind.BigInt: _w.Write((byte)0x26); _w.Write((byte)8); break;
-            case SqlKind.Bit: _w.Write((byte)0x68); _w.Write((byte)1); break;
             case SqlKind.Decimal: _w.Write((byte)0x6C); _w.Write((byte)17); _w.Write((byte)38); _w.Write((byte)t.Scale); break;
-            case SqlKind.Float: _w.Write((byte)0x6D); _w.Write((byte)8); break;
             case SqlKind.DateTime: _w.Write((byte)0x6F); _w.Write((byte)8); break;
             default: _w.Write((byte)0xE7); _w.Write((ushort)8000); _w.Write(Collation); break;
         }
@@ -88,10 +84,6 @@ sealed class TokenWriter : IResults
         {
             case SqlKind.Int: _w.Write((byte)4); _w.Write((int)v); break;
             case SqlKind.SmallInt: _w.Write((byte)2); _w.Write((short)v); break;
-            case SqlKind.TinyInt: _w.Write((byte)1); _w.Write((byte)v); break;
-            case SqlKind.BigInt: _w.Write((byte)8); _w.Write((long)v); break;
-            case SqlKind.Bit: _w.Write((byte)1); _w.Write((bool)v ? (byte)1 : (byte)0); break;
-            case SqlKind.Float: _w.Write((byte)8); _w.Write((double)v); break;
             case SqlKind.Decimal:
                 var m = (decimal)v;
                 var mantissa = new byte[16];
@@ -419,25 +411,17 @@ sealed class TdsConnection
         byte t = r[pos++];
         switch (t)
         {
-            case 0x26: case 0x68: case 0x6D: case 0x6F:
+            case 0x26: case 0x6F:
             {
                 pos++;
                 int len = r[pos++];
                 if (len == 0) return (t == 0x6F ? SqlType.DateTime : SqlType.Int, null);
                 var span = r.AsSpan(pos, len);
                 pos += len;
-                switch (t)
-                {
-                    case 0x26: return len switch { 1 => (new SqlType(SqlKind.TinyInt), (object)span[0]), 2 => (new SqlType(SqlKind.SmallInt), BitConverter.ToInt16(span)), 4 => (SqlType.Int, BitConverter.ToInt32(span)), _ => (new SqlType(SqlKind.BigInt), BitConverter.ToInt64(span)) };
-                    case 0x68: return (new SqlType(SqlKind.Bit), span[0] != 0);
-                    case 0x6D: return (new SqlType(SqlKind.Float), len == 4 ? BitConverter.ToSingle(span) : BitConverter.ToDouble(span));
-                    default:
-                        var baseDate = new DateTime(1900, 1, 1);
-                        if (len == 4) return (SqlType.DateTime, baseDate.AddDays(BitConverter.ToUInt16(span)).AddMinutes(BitConverter.ToUInt16(span.Slice(2))));
-                        return (SqlType.DateTime, baseDate.AddDays(BitConverter.ToInt32(span)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(span.Slice(4)) / 0.3)));
-                }
+                if (t == 0x26) return (SqlType.Int, BitConverter.ToInt32(span));
+                return (SqlType.DateTime, new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(span)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(span.Slice(4)) / 0.3)));
             }
-            case 0x6C: case 0x6A:
+            case 0x6C:
             {
                 pos++;
                 pos++;
@@ -451,11 +435,10 @@ sealed class TdsConnection
                 var value = new decimal(BitConverter.ToInt32(mant, 0), BitConverter.ToInt32(mant, 4), BitConverter.ToInt32(mant, 8), !positive, (byte)scale);
                 return (new SqlType(SqlKind.Decimal, scale), value);
             }
-            case 0xE7: case 0xA7: case 0xEF: case 0xAF:
+            case 0xE7:
             {
                 ushort max = BitConverter.ToUInt16(r, pos);
                 pos += 2 + 5;
-                var enc = t == 0xE7 || t == 0xEF ? Encoding.Unicode : Encoding.Latin1;
                 if (max == 0xFFFF)
                 {
                     ulong total = BitConverter.ToUInt64(r, pos);
@@ -470,12 +453,12 @@ sealed class TdsConnection
                         m.Write(r, pos, chunk);
                         pos += chunk;
                     }
-                    return (SqlType.String, enc.GetString(m.ToArray()));
+                    return (SqlType.String, Encoding.Unicode.GetString(m.ToArray()));
                 }
                 ushort l = BitConverter.ToUInt16(r, pos);
                 pos += 2;
                 if (l == 0xFFFF) return (SqlType.String, null);
-                var s = enc.GetString(r, pos, l);
+                var s = Encoding.Unicode.GetString(r, pos, l);
                 pos += l;
                 return (SqlType.String, s);
             }

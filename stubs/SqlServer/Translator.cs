@@ -17,8 +17,8 @@ sealed class Translator
     static readonly HashSet<string> NotAlias = new(StringComparer.OrdinalIgnoreCase)
     {
         "ON", "WHERE", "JOIN", "LEFT", "RIGHT", "INNER", "OUTER", "CROSS", "FULL", "GROUP", "ORDER", "SET", "VALUES",
-        "SELECT", "UNION", "HAVING", "WITH", "FROM", "AND", "OR", "NOT", "EXEC", "INSERT", "UPDATE", "DELETE",
-        "DECLARE", "IF", "ELSE", "BEGIN", "END", "RETURN", "GRANT", "USE", "DROP", "CREATE", "ALTER", "PRINT", "AS"
+        "SELECT", "HAVING", "WITH", "FROM", "AND", "OR", "NOT", "EXEC", "INSERT", "UPDATE", "DELETE",
+        "DECLARE", "IF", "ELSE", "BEGIN", "END", "GRANT", "USE", "DROP", "CREATE", "ALTER", "AS"
     };
     static readonly HashSet<string> TableLead = new(StringComparer.OrdinalIgnoreCase) { "FROM", "JOIN", "INTO", "UPDATE", "TABLE", "DELETE" };
 
@@ -100,7 +100,6 @@ sealed class Translator
                     var up = t.Up;
                     if (up == "@@ROWCOUNT") sb.Append(_e.RowCount);
                     else if (up == "@@SERVERNAME") sb.Append(Lit(Engine.ServerName));
-                    else if (up.StartsWith("@@")) sb.Append('0');
                     else { UsedVars.Add(t.Text); sb.Append(VarParam(t.Text)); }
                     break;
                 case K.Str:
@@ -139,8 +138,6 @@ sealed class Translator
                     {
                         if (t.Is("ISNULL")) { sb.Append("ifnull"); break; }
                         if (t.Is("LEFT")) { sb.Append("tsql_left"); break; }
-                        if (t.Is("SUBSTRING")) { sb.Append("substr"); break; }
-                        if (t.Is("LEN")) { sb.Append("tsql_len"); break; }
                         if (t.Is("CONVERT"))
                         {
                             int comma = i + 2, d = 0;
@@ -179,7 +176,6 @@ sealed class Translator
         var items = new List<SelectItem>();
         sb.Append("SELECT ");
         int j = i + 1;
-        if (j < to && _t[j].Is("DISTINCT")) { sb.Append("DISTINCT "); j++; }
         if (j + 1 < to && _t[j].Is("TOP"))
         {
             if (top) Limit = int.Parse(_t[j + 1].Text);
@@ -189,7 +185,7 @@ sealed class Translator
         int start = j, d = 0;
         for (; ; j++)
         {
-            bool end = j >= to || (d == 0 && (_t[j].Is("FROM") || _t[j].Is("UNION") || _t[j].Is("WHERE") || _t[j].Is("ORDER") || _t[j].Is("GROUP") || _t[j].Is(")")));
+            bool end = j >= to || (d == 0 && (_t[j].Is("FROM") || _t[j].Is("WHERE") || _t[j].Is("ORDER") || _t[j].Is("GROUP") || _t[j].Is(")")));
             if (end || (d == 0 && _t[j].Is(",")))
             {
                 if (j > start) items.Add(Item(start, j));
@@ -243,9 +239,6 @@ sealed class Translator
         if (operands.Count > 1)
         {
             var types = operands.Select(o => TypeOf(o.Item1, o.Item2, sc)).Where(x => x != null).ToList();
-            if (types.Any(x => x.Kind == SqlKind.String)) return SqlType.String;
-            if (types.Any(x => x.Kind == SqlKind.DateTime)) return SqlType.DateTime;
-            if (types.Any(x => x.Kind == SqlKind.Float)) return new SqlType(SqlKind.Float);
             if (types.Any(x => x.Kind == SqlKind.Decimal)) return new SqlType(SqlKind.Decimal, types.Max(x => x.Scale));
             return types.FirstOrDefault() ?? SqlType.Int;
         }
@@ -258,7 +251,6 @@ sealed class Translator
                 case K.Str: return SqlType.String;
                 case K.Var:
                     if (f.Up == "@@ROWCOUNT") return SqlType.Int;
-                    if (f.Up.StartsWith("@@")) return SqlType.String;
                     return sc.Vars.TryGetValue(f.Text, out var v) ? v.Type : null;
                 default:
                     if (f.Is("NULL")) return null;
@@ -296,18 +288,15 @@ sealed class Translator
             args.Add((st, close));
             switch (f.Up)
             {
-                case "ISNULL": case "COALESCE": case "IFNULL":
+                case "ISNULL": case "COALESCE":
                     foreach (var arg in args)
                     {
                         var ty = TypeOf(arg.Item1, arg.Item2, sc);
                         if (ty != null) return ty;
                     }
                     return null;
-                case "COUNT": case "LEN": case "CHARINDEX": return SqlType.Int;
-                case "SUM": case "MAX": case "MIN": case "ABS": case "ROUND": return TypeOf(args[0].Item1, args[0].Item2, sc);
-                case "AVG": return new SqlType(SqlKind.Decimal, 6);
-                case "GETDATE": return SqlType.DateTime;
-                case "CONVERT": return SqlType.Parse(string.Join("", _t.GetRange(args[0].Item1, args[0].Item2 - args[0].Item1).Select(x => x.Text)));
+                case "COUNT": return SqlType.Int;
+                case "MAX": return TypeOf(args[0].Item1, args[0].Item2, sc);
                 default: return SqlType.String;
             }
         }

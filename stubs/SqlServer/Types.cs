@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace SqlServerStandIn;
 
-enum SqlKind { Int, SmallInt, TinyInt, BigInt, Bit, Decimal, Float, DateTime, String }
+enum SqlKind { Int, SmallInt, Decimal, DateTime, String }
 
 sealed record SqlType(SqlKind Kind, int Scale = 0)
 {
@@ -13,7 +13,8 @@ sealed record SqlType(SqlKind Kind, int Scale = 0)
     public static readonly SqlType DateTime = new(SqlKind.DateTime);
 
     /// <summary>
-    /// A T-SQL type name such as "numeric(19,5)" or "varchar"; null when unknown.
+    /// A type name that the program's SQL declares, such as "numeric(19,5)" or "varchar", or
+    /// "integer" for an identity column; null when unknown.
     /// </summary>
     public static SqlType Parse(string name)
     {
@@ -26,27 +27,16 @@ sealed record SqlType(SqlKind Kind, int Scale = 0)
         {
             case "int": case "integer": return Int;
             case "smallint": return new(SqlKind.SmallInt);
-            case "tinyint": return new(SqlKind.TinyInt);
-            case "bigint": return new(SqlKind.BigInt);
-            case "bit": return new(SqlKind.Bit);
-            case "money": return new(SqlKind.Decimal, 4);
-            case "numeric": case "decimal":
+            case "numeric":
                 var parts = args.Split(',');
                 return new(SqlKind.Decimal, parts.Length > 1 && int.TryParse(parts[1], out int s) ? s : 0);
-            case "float": case "real": return new(SqlKind.Float);
-            case "datetime": case "date": case "smalldatetime": case "datetime2": return DateTime;
-            case "char": case "varchar": case "nchar": case "nvarchar": case "text": case "ntext": case "sysname": return String;
+            case "datetime": return DateTime;
+            case "char": case "varchar": case "nvarchar": return String;
         }
         return null;
     }
 
-    public static SqlType OfValue(object v) => v switch
-    {
-        long l when l >= int.MinValue && l <= int.MaxValue => Int,
-        long => new(SqlKind.BigInt),
-        double => new(SqlKind.Float),
-        _ => String
-    };
+    public static SqlType OfValue(object v) => v is long ? Int : String;
 
     public bool IsText => Kind == SqlKind.String;
 
@@ -60,7 +50,7 @@ sealed record SqlType(SqlKind Kind, int Scale = 0)
         var inv = CultureInfo.InvariantCulture;
         switch (Kind)
         {
-            case SqlKind.Int: case SqlKind.SmallInt: case SqlKind.TinyInt: case SqlKind.BigInt: case SqlKind.Bit:
+            case SqlKind.Int: case SqlKind.SmallInt:
                 long n = v switch
                 {
                     long l => l,
@@ -69,14 +59,7 @@ sealed record SqlType(SqlKind Kind, int Scale = 0)
                     string s => (long)decimal.Parse(s, inv),
                     _ => System.Convert.ToInt64(v, inv)
                 };
-                return Kind switch
-                {
-                    SqlKind.Int => (object)(int)n,
-                    SqlKind.SmallInt => (short)n,
-                    SqlKind.TinyInt => (byte)n,
-                    SqlKind.Bit => n != 0,
-                    _ => n
-                };
+                return Kind == SqlKind.Int ? (object)(int)n : (short)n;
             case SqlKind.Decimal:
                 decimal m = v switch
                 {
@@ -87,8 +70,6 @@ sealed record SqlType(SqlKind Kind, int Scale = 0)
                     _ => System.Convert.ToDecimal(v, inv)
                 };
                 return Math.Round(m, Scale);
-            case SqlKind.Float:
-                return v is string fs ? (fs.Trim() == "" ? 0d : double.Parse(fs, inv)) : System.Convert.ToDouble(v, inv);
             case SqlKind.DateTime:
                 return v switch
                 {
@@ -115,10 +96,7 @@ sealed record SqlType(SqlKind Kind, int Scale = 0)
     {
         null => DBNull.Value,
         DBNull => DBNull.Value,
-        bool b => b ? 1L : 0L,
         int i => (long)i,
-        short s => (long)s,
-        byte b => (long)b,
         decimal m => (double)m,
         System.DateTime d => d.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture),
         _ => v
