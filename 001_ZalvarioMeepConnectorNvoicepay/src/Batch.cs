@@ -176,7 +176,9 @@ namespace Zalvario.Meep.Connector.Nvoicepay
             if (File.Exists(xsdLocation))
             {
                 XmlSchemaSet schema = new XmlSchemaSet();
-                schema.Add(null, System.Xml.XmlReader.Create(new FileStream(xsdLocation, FileMode.Open, FileAccess.Read)));
+                using (var xsdStream = new FileStream(xsdLocation, FileMode.Open, FileAccess.Read))
+                using (var xsdReader = System.Xml.XmlReader.Create(xsdStream))
+                    schema.Add(null, xsdReader);
 
                 // Each validation event overwrites message, so only the last error is returned.
                 xml.Validate(schema, (object o, ValidationEventArgs e) => { message = "XML validation error: " + e.Message; });
@@ -196,7 +198,7 @@ namespace Zalvario.Meep.Connector.Nvoicepay
                              "    set MEEP_PaymentFileName = @PaymentFileName" + Environment.NewLine +
                              "      , MEEP_PaymentFilePath = @PaymentFilePath" + Environment.NewLine +
                              "      , MEEP_RemoteBatchIdString = @RemoteBatchIdString" + Environment.NewLine +
-                             "      , MEEP_RemoteBatchId = @fileId" + Environment.NewLine +
+                             "      , MEEP_RemoteBatchId = 0" + Environment.NewLine +
                              " WHERE MEEP_PmtFileRcdId = @fileId" + Environment.NewLine +
                              " SELECT @@ROWCOUNT" + Environment.NewLine;
 

@@ -78,9 +78,9 @@ namespace Zalvario.Meep.Connector.Nvoicepay
                     return false;
                 }
             }
-            catch(Exception)
+            catch(Exception ex)
             {
-                message = "Unable to get a valid access token. Ensure that the Corpay portal is available and that Corpay Configuration is correct.";
+                message = "Unable to get a valid access token. Ensure that the Corpay portal is available and that Corpay Configuration is correct. " + Utils.GetInnerMessage(ex);
                 return false;
             }
             message = "";

@@ -179,6 +179,8 @@ End";
             string assemblyFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string dataFolder = Path.Combine(assemblyFolder, "Data");
             string filesPattern = ConfigFileName + "_" + database + "(*).txt";
+            if (!Directory.Exists(dataFolder))
+                return;
             string[] configurationFiles = Directory.GetFiles(dataFolder, filesPattern);
             foreach(var configurationFile in configurationFiles)
             {

@@ -153,7 +153,10 @@ namespace Zalvario.Meep.Connector.Nvoicepay
 
                         var paymentFile = PaymentFile.GetById(conx, fileId);
                         if (paymentFile.Status == FileStatus.Canceled || string.IsNullOrWhiteSpace(paymentFile.RemoteBatchIdString))
+                        {
+                            _batchStatusResponseTask = null;
                             return false;
+                        }
 
                         if (_batchStatusResponseTask == null)
                         {

@@ -356,7 +356,7 @@ namespace Zalvario.Meep.Connector.Nvoicepay
 				select = $", VendorCustomerAccount = ctvf.VendorCustomerAccount" +
 										 $", InvoiceComments = ctvf.InvoiceComments" +
 										 $", UserDefined1 = ctvf.UserDefined1" +
-										 $", UserDefined2, ctvf.UserDefined2" +
+										 $", UserDefined2 = ctvf.UserDefined2" +
 										 $", UserDefined3=ctvf.UserDefined3" +
 										 $", UserDefined4 = ctvf.UserDefined4" +
 										 $", UserDefined5 = ctvf.UserDefined5" +

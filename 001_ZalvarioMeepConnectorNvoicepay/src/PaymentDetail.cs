@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Xml.Linq;
 using System.Text.RegularExpressions;
 
@@ -49,7 +50,7 @@ namespace Zalvario.Meep.Connector.Nvoicepay
             var invoice = new XElement("Invoice",
                 new XElement("InvoiceID", InvoiceId),
                 new XElement("CustomerVendorID", Regex.Replace(pmt.VendorId, @"[/\\?#]", "")),
-                new XElement("InvoiceAmountToPay", $"{NetAmount:F2}"), 
+                new XElement("InvoiceAmountToPay", NetAmount.ToString("F2", CultureInfo.InvariantCulture)), 
                 new XElement("CustomerVendorName", pmt.CheckName),
                 new XElement("AddressStreet1", pmt.RemitAddressLine1),
                 new XElement("AddressCity", pmt.RemitAddressCity),
@@ -76,8 +77,8 @@ namespace Zalvario.Meep.Connector.Nvoicepay
                 new XElement("InvoiceRef", $"{pmt.PmtRcdId}-{VoucherNumber}"),
                 new XElement("PONumber", PoNumber),
                 new XElement("ReferenceNumber", pmt.Number),
-                new XElement("GrossInvoiceAmount", $"{GrossAmount:F2}"),
-                new XElement("DiscountAmount", $"{DiscountAmount:F2}"),
+                new XElement("GrossInvoiceAmount", GrossAmount.ToString("F2", CultureInfo.InvariantCulture)),
+                new XElement("DiscountAmount", DiscountAmount.ToString("F2", CultureInfo.InvariantCulture)),
                 new XElement("LocationDescription", pmt.LocationName),
                 new XElement("ScheduledDate", pmt.Date),
                 // Checkbook-based settings
@@ -132,7 +133,7 @@ namespace Zalvario.Meep.Connector.Nvoicepay
         {
             if (FunctionExists(sqlConnection))
             {
-                select = $@", VendorCustomerAccount = ctvf.VendorCustomerAccount, InvoiceComments = ctvf.InvoiceComments, UserDefined1 = ctvf.UserDefined1, UserDefined2, ctvf.UserDefined2, UserDefined3=ctvf.UserDefined3, UserDefined4 = ctvf.UserDefined4, UserDefined5 = ctvf.UserDefined5
+                select = $@", VendorCustomerAccount = ctvf.VendorCustomerAccount, InvoiceComments = ctvf.InvoiceComments, UserDefined1 = ctvf.UserDefined1, UserDefined2 = ctvf.UserDefined2, UserDefined3=ctvf.UserDefined3, UserDefined4 = ctvf.UserDefined4, UserDefined5 = ctvf.UserDefined5
 ";
                 join = $@" left join {CustomTvf} (@PmtRcdId) ctvf on ctvf.MEEP_PmtDtlRcdId = dtl.MEEP_PmtDtlRcdId
 ";

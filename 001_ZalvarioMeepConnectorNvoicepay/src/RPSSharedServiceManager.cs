@@ -47,6 +47,7 @@ namespace Zalvario.Meep.Connector.Nvoicepay
                             IncidentCode = 0,
                             IncidentText = status.Item2
                         }.Log();
+                        return false;
                     }
                 }
                 return true;

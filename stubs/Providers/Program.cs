@@ -33,7 +33,7 @@ string NewToken(HashSet<string> tokens)
     return t;
 }
 async Task<JsonNode> Body(HttpRequest r) => JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync()) ?? new JsonObject();
-DateTime ParseDate(string s) => DateTime.TryParse(s, CultureInfo.CurrentCulture, DateTimeStyles.None, out var d) ? d : DateTime.Parse(s, CultureInfo.InvariantCulture);
+DateTime ParseDate(string s) => DateTime.Parse(s, CultureInfo.InvariantCulture);
 
 // ---- Corpay/Nvoicepay
 
@@ -138,7 +138,7 @@ app.MapPost("/corpay/api/Reports/getReportStatus", async (HttpRequest r) =>
     lock (state)
     {
         if (!state.Reports.TryGetValue(body["reportID"]?.GetValue<string>() ?? "", out var report)) return CorpayError(404, "NotFound", "Unknown report.");
-        return Json(new JsonObject { ["reportID"] = report.Id, ["status"] = report.StatusRequests++ == 0 ? "InProgress" : "Completed" });
+        return Json(new JsonObject { ["reportID"] = report.Id, ["status"] = report.StatusRequests++ == 0 ? "InProgress" : report.To < report.From ? "Failed" : "Completed" });
     }
 });
 

@@ -32,6 +32,16 @@ namespace Zalvario.Meep.Tests
             Assert.Equal("corpay-secret", new Cryptographer(Cryptographer.Code.DatabaseSpecific).Decrypt((string)row[1]));
             Assert.Equal(s.ProviderUrl + "/corpay", row[2]);
             Assert.Equal(6, Convert.ToInt32(s.Scalar("select count(*) from sys.objects where name in ('MEEP_GenerateUnappliedRecords', 'MEEP_CreateBulkPayment', 'MEEP_VendorInsert', 'MEEP_VendorAddressInsert', 'MEEP_VendorDelete', 'MEEP_NvoicepayAccessToken')")));
+
+            Directory.Delete(s.DataFolder, true);
+            try
+            {
+                Assert.True(StandIns.Create<IDeployment>("Nvoicepay").CreateResources(s.CompanyConnectionString, out message), message);
+            }
+            finally
+            {
+                Directory.CreateDirectory(s.DataFolder);
+            }
         }
 
         [Fact]
@@ -51,7 +61,7 @@ namespace Zalvario.Meep.Tests
         {
             int fileId = s.NewFile("NVP-OPER", ("GLOBEX", 80m));
             s.Execute("delete MEEP_PaymentDetail where MEEP_PmtRcdId in (select MEEP_PmtRcdId from MEEP_Payment where MEEP_PmtFileRcdId = @f)", ("@f", fileId));
-            Assert.Null(s.Send("Nvoicepay", fileId).Result);
+            Assert.Null(s.Send("Nvoicepay", fileId, "de-DE").Result);
             var row = s.Rows("select MEEP_PaymentFilePath, MEEP_PaymentFileName, MEEP_RemoteBatchIdString from MEEP_PaymentFile where MEEP_PmtFileRcdId = @f", ("@f", fileId)).Single();
             Assert.NotEqual("", row[2]);
             var xml = File.ReadAllText(Path.Combine((string)row[0], (string)row[1]));
@@ -113,6 +123,9 @@ namespace Zalvario.Meep.Tests
             Assert.Contains($"T{fileId}-ACME", mastercard);
             Assert.DoesNotContain($"T{fileId}-GLOBEX", mastercard);
             Assert.Contains("\"CustomerVendorID\":\"GLOBEX\",\"CustomerVendorName\":\"Globex Corporation\",\"PaymentMethod\":\"ACH\"", reports.VendorPaymentMethodAsync(s.ConnectionString, StandIns.Company, from, to, CancellationToken.None, 10).Result);
+            var failed = reports.OutstandingChecksReportAsync(s.ConnectionString, StandIns.Company, to, from, CancellationToken.None, 10);
+            Assert.True(failed.Wait(TimeSpan.FromSeconds(30)), "The failed report is still polled.");
+            Assert.EndsWith("ended with status Failed", failed.Result);
 
             var avid = StandIns.Create<IReportHandler>("Avid");
             Assert.Equal("", avid.OutstandingChecksReportAsync(s.ConnectionString, StandIns.Company, from, to, CancellationToken.None, 10).Result);
@@ -178,7 +191,7 @@ namespace Zalvario.Meep.Tests
             var batchId = (string)s.PaymentFileRow(fileId)[2];
             using (var http = new HttpClient())
                 Assert.True(StandIns.WaitFor(() => http.GetStringAsync(s.ProviderUrl + "/rps/admin/actualized").Result.Contains(batchId)));
-            Assert.True(RPSSharedServiceManager.ActualizePayments(s.CompanyConnectionString, "no-such-batch"));
+            Assert.False(RPSSharedServiceManager.ActualizePayments(s.CompanyConnectionString, "no-such-batch"));
             Assert.Equal(1, Convert.ToInt32(s.Scalar("select count(*) from MEEP_DiagnosticLog where MEEP_IncidentText = 'Batch no-such-batch is not known.'")));
         }
     }

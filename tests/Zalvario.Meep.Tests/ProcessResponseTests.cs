@@ -48,6 +48,15 @@ namespace Zalvario.Meep.Tests
             ConcurrencyController.ReleaseExclusiveAccess(LockKey);
 
             Assert.True(s.Process(processor, fileId, out message), message);
+
+            fileId = s.NewFile("NVP-OPER", ("GLOBEX", 10m));
+            processor = s.Send("Nvoicepay", fileId).Processor;
+            Assert.False(processor.ProcessResponse(s.ConnectionString, StandIns.Company, fileId, out message));
+            Assert.Equal("Running Async", message);
+            s.Execute("update MEEP_PaymentFile set MEEP_FileStatus = @s where MEEP_PmtFileRcdId = @f", ("@s", (int)FileStatus.Canceled), ("@f", fileId));
+            Assert.True(StandIns.WaitFor(() => !processor.ProcessResponse(s.ConnectionString, StandIns.Company, fileId, out message) && message == ""));
+            Assert.True(ConcurrencyController.GetExclusiveAccess(LockKey));
+            ConcurrencyController.ReleaseExclusiveAccess(LockKey);
         }
 
         [Theory]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -202,11 +203,22 @@ namespace Zalvario.Meep.Tests
             }
         }
 
-        /// <summary>Sends the file and, as the host does, marks it in process.</summary>
-        public (IPaymentProcessor Processor, string Result) Send(string connector, int fileId)
+        /// <summary>Sends the file, under the culture when one is named, and, as the host does, marks it in process.</summary>
+        public (IPaymentProcessor Processor, string Result) Send(string connector, int fileId, string culture = null)
         {
             var processor = Create<IPaymentProcessor>(connector);
-            bool sent = processor.SendFile(ConnectionString, Company, fileId, out string result, out _);
+            var hostCulture = CultureInfo.CurrentCulture;
+            if (culture != null) CultureInfo.CurrentCulture = new CultureInfo(culture);
+            bool sent;
+            string result;
+            try
+            {
+                sent = processor.SendFile(ConnectionString, Company, fileId, out result, out _);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = hostCulture;
+            }
             if (sent)
                 Execute("update MEEP_PaymentFile set MEEP_FileStatus = @s where MEEP_PmtFileRcdId = @f", ("@s", connector == "Avid" ? (int)FileStatus.Processing : (int)FileStatus.InProcess), ("@f", fileId));
             return (processor, sent ? null : result);

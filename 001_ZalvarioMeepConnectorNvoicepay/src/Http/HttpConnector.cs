@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -226,8 +227,8 @@ namespace Zalvario.Meep.Connector.Nvoicepay.Http
 		}
 
 		/// <summary>
-		/// Requests the report, polls its status until it reads Completed, then downloads it. There
-		/// is no upper bound on polling; only cancellation ends an unfinished wait.
+		/// Requests the report, polls its status until it reads Completed, then downloads it. A Failed
+		/// or Error status throws; otherwise only cancellation ends an unfinished wait.
 		/// </summary>
 		public static async Task<string> GetOutstandingChecksReportAsync(Configuration config, IList<string> locations, DateTime fromDate, DateTime toDate, CancellationToken cancellationToken, int pollInterval = 1000)
 		{
@@ -240,6 +241,10 @@ namespace Zalvario.Meep.Connector.Nvoicepay.Http
 				if (status.Equals("Completed"))
 				{
 					break;
+				}
+				if (status.Equals("Failed") || status.Equals("Error"))
+				{
+					throw new Exception("Report " + reportId + " ended with status " + status);
 				}
 				// Thread.Sleep blocks the thread between polls rather than yielding it.
 				Thread.Sleep(pollInterval);
@@ -256,8 +261,8 @@ namespace Zalvario.Meep.Connector.Nvoicepay.Http
 			GetReportRequest getReportRequest = new GetReportRequest
 			{
 				Locations = locations,
-				StartDate = fromDate.ToString(),
-				EndDate = toDate.ToString(),
+				StartDate = fromDate.ToString(CultureInfo.InvariantCulture),
+				EndDate = toDate.ToString(CultureInfo.InvariantCulture),
 				CompanyId = config.CompanyId
 			};
 			StringContent stringContent = new StringContent(getReportRequest.ToString());
@@ -286,6 +291,10 @@ namespace Zalvario.Meep.Connector.Nvoicepay.Http
 				{
 					break;
 				}
+				if (status.Equals("Failed") || status.Equals("Error"))
+				{
+					throw new Exception("Report " + reportId + " ended with status " + status);
+				}
 				Thread.Sleep(pollInterval);
 			}
 			string reportData = await GetReportData(config, reportId);
@@ -300,8 +309,8 @@ namespace Zalvario.Meep.Connector.Nvoicepay.Http
 			// Unlike the outstanding checks request, the locations are not sent.
 			GetReportRequest getReportRequest = new GetReportRequest
 			{
-				StartDate = fromDate.ToString(),
-				EndDate = toDate.ToString(),
+				StartDate = fromDate.ToString(CultureInfo.InvariantCulture),
+				EndDate = toDate.ToString(CultureInfo.InvariantCulture),
 				CompanyId = config.CompanyId
 			};
 			StringContent stringContent = new StringContent(getReportRequest.ToString());
@@ -328,6 +337,10 @@ namespace Zalvario.Meep.Connector.Nvoicepay.Http
 				{
 					break;
 				}
+				if (status.Equals("Failed") || status.Equals("Error"))
+				{
+					throw new Exception("Report " + reportId + " ended with status " + status);
+				}
 				Thread.Sleep(pollInterval);
 			}
 			string reportData = await GetReportData(config, reportId);
@@ -341,8 +354,8 @@ namespace Zalvario.Meep.Connector.Nvoicepay.Http
 			request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Configuration.AccessToken);
 			GetReportRequest getReportRequest = new GetReportRequest
 			{
-				StartDate = fromDate.ToString(),
-				EndDate = toDate.ToString(),
+				StartDate = fromDate.ToString(CultureInfo.InvariantCulture),
+				EndDate = toDate.ToString(CultureInfo.InvariantCulture),
 				CompanyId = config.CompanyId
 			};
 			StringContent stringContent = new StringContent(getReportRequest.ToString());
@@ -358,8 +371,8 @@ namespace Zalvario.Meep.Connector.Nvoicepay.Http
 		}
 
 		/// <summary>
-		/// Returns the raw status text; callers stop polling only on an exact, case-sensitive
-		/// Completed.
+		/// Returns the raw status text; callers stop polling on an exact, case-sensitive Completed,
+		/// Failed or Error.
 		/// </summary>
 		internal static async Task<string> GetReportStatus(Configuration config, string reportId)
 		{

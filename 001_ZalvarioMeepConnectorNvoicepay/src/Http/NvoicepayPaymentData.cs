@@ -29,6 +29,7 @@ namespace Zalvario.Meep.Connector.Nvoicepay.Http
       PaymentAmount = responseData["PaymentAmount"].Value<decimal>();
       PaymentMethod = responseData["PaymentMethod"].Value<string>();
       PaymentStatus = responseData["PaymentStatus"].Value<string>();
+      IsVoidable = responseData["IsVoidable"].Value<string>();
       IsOnHold = responseData["@IsOnHold"].Value<bool>();
       FundingDate = responseData["FundingDate"].Value<DateTime?>();
 

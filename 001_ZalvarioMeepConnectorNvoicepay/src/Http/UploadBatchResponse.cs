@@ -28,8 +28,8 @@ namespace Zalvario.Meep.Connector.Nvoicepay.Http
 
 		public bool IsSuccessful(out string message)
 		{
-			// Only Finalized counts as success; a null Status throws here.
-			if (Status.Equals("Finalized"))
+			// Only Finalized counts as success; a null Status does not.
+			if ("Finalized".Equals(Status))
 			{
 				message = "";
 				return true;
