@@ -157,9 +157,9 @@ namespace Zalvario.Meep.Connector.Avid {
       // Without AvidXchange.xsd beside the assembly, validation is skipped and always passes.
       if (File.Exists(schemaFile)) {
         XmlSchemaSet xsdMarketing = new XmlSchemaSet();
-        // The FileStream and reader are never disposed, so the schema file handle stays open until
-        // collected.
-        xsdMarketing.Add(null, XmlReader.Create(new FileStream(schemaFile, FileMode.Open, FileAccess.Read)));
+        using (var xsdStream = new FileStream(schemaFile, FileMode.Open, FileAccess.Read))
+        using (var xsdReader = XmlReader.Create(xsdStream))
+          xsdMarketing.Add(null, xsdReader);
 
         xml.Validate(xsdMarketing, (o, e) => {
           // Each error overwrites the last, so only the final validation error is reported.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Xml.Linq;
 
 namespace Zalvario.Meep.Connector.Avid {
@@ -61,14 +62,13 @@ namespace Zalvario.Meep.Connector.Avid {
     /// </summary>
     /// <returns></returns>
     public XElement Serialize() {
-      // Amounts are written with two decimals, e.g. 1234.5 becomes "1234.50" under the current
-      // culture.
+      // Amounts are written with two decimals, e.g. 1234.5 becomes "1234.50" under any culture.
       var xInvoice = new XElement("Invoice",
           new XElement("Number", Number),
           new XElement("Date", Date),
-          new XElement("GrossAmount", string.Format("{0:F2}", GrossAmount)),
-          new XElement("NetAmount", string.Format("{0:F2}", NetAmount)),
-          new XElement("DiscountAmount", string.Format("{0:F2}", DiscountAmount)),
+          new XElement("GrossAmount", string.Format(CultureInfo.InvariantCulture, "{0:F2}", GrossAmount)),
+          new XElement("NetAmount", string.Format(CultureInfo.InvariantCulture, "{0:F2}", NetAmount)),
+          new XElement("DiscountAmount", string.Format(CultureInfo.InvariantCulture, "{0:F2}", DiscountAmount)),
           new XElement("Description", Description));
 
 

@@ -473,7 +473,7 @@ namespace Zalvario.Meep.Connector.Avid
 				"    set MEEP_PaymentFileName = @PaymentFileName" + Environment.NewLine +
 				"      , MEEP_PaymentFilePath = @PaymentFilePath" + Environment.NewLine +
 				"      , MEEP_RemoteBatchIdString = @RemoteBatchIdString" + Environment.NewLine +
-				"      , MEEP_RemoteBatchId = @fileId" + Environment.NewLine +
+				"      , MEEP_RemoteBatchId = 0" + Environment.NewLine +
 				" WHERE MEEP_PmtFileRcdId = @fileId" + Environment.NewLine +
 				" SELECT @@ROWCOUNT" + Environment.NewLine;
 

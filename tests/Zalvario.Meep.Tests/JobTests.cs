@@ -91,9 +91,11 @@ namespace Zalvario.Meep.Tests
         public void A2_A3_SendFileAndProcessResponse()
         {
             int fileId = s.NewFile("AVID-OPER", ("ACME", 60m), ("GLOBEX", 15.25m));
-            var (processor, error) = s.Send("Avid", fileId);
+            var (processor, error) = s.Send("Avid", fileId, "de-DE");
             Assert.Null(error);
             Assert.Equal($"TEST-TWO-{fileId}", s.PaymentFileRow(fileId)[2]);
+            string sent = Path.Combine((string)s.Scalar("select MEEP_OutPathPaymentFile from MEEP_Company_SETP"), (string)s.Scalar("select MEEP_PaymentFileName from MEEP_PaymentFile where MEEP_PmtFileRcdId = @f", ("@f", fileId)));
+            Assert.Contains("<NetAmount>15.25</NetAmount>", File.ReadAllText(sent));
             Assert.True(s.Process(processor, fileId, out string message), message);
             Assert.True((int)s.PaymentFileRow(fileId)[4] > 1000);
             var payments = s.Payments(fileId);
