@@ -44,13 +44,13 @@ namespace Zalvario.Meep.Connector.Nvoicepay
         public bool Serialize(out XDocument xDoc, out string message)
         {
             // Must adhere to the Nvoicepay.xsd schema
-            XElement payment_batch_element = new XElement("PaymentBatch");
+            XElement paymentBatchElement = new XElement("PaymentBatch");
 
             foreach (var payment in Payments)
             {
-                payment.Serialize(payment_batch_element);
+                payment.Serialize(paymentBatchElement);
             }
-            xDoc = new XDocument(payment_batch_element);
+            xDoc = new XDocument(paymentBatchElement);
             return ValidateXml(xDoc, out message);
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using Zalvario.Meep.Connector.Nvoicepay.Http;
-using NvoicepayDeployment = Zalvario.Meep.Connector.Nvoicepay.NvoicepayDeployment;
 
 namespace Zalvario.Meep.Connector.Nvoicepay
 {
@@ -93,18 +92,18 @@ namespace Zalvario.Meep.Connector.Nvoicepay
         /// </summary>
         public static void Reconfigure(SqlConnection conx, string remoteId, Dictionary<string, string> newConfig)
         {
-            var c = new Configuration(remoteId);
+            var config = new Configuration(remoteId);
 
-            c.Load(conx);
+            config.Load(conx);
 
-            if (newConfig.TryGetValue("OrganizationId", out string organizationId)) c.OrganizationId = organizationId;
-            if (newConfig.TryGetValue("ClientId", out string clientId)) c.ClientId = clientId;
-            if (newConfig.TryGetValue("ClientSecret", out string secret)) c.ClientSecret = secret;
-            if (newConfig.TryGetValue("CompanyId", out string compId)) c.CompanyId = compId;
-            if (newConfig.TryGetValue("ApiBaseUrl", out string baseUrl)) c.BaseUrl = baseUrl;
-            if (newConfig.TryGetValue("AuthenticationBaseUrl", out string authUrl)) c.AuthenticationUrl = authUrl;
+            if (newConfig.TryGetValue("OrganizationId", out string organizationId)) config.OrganizationId = organizationId;
+            if (newConfig.TryGetValue("ClientId", out string clientId)) config.ClientId = clientId;
+            if (newConfig.TryGetValue("ClientSecret", out string secret)) config.ClientSecret = secret;
+            if (newConfig.TryGetValue("CompanyId", out string compId)) config.CompanyId = compId;
+            if (newConfig.TryGetValue("ApiBaseUrl", out string baseUrl)) config.BaseUrl = baseUrl;
+            if (newConfig.TryGetValue("AuthenticationBaseUrl", out string authUrl)) config.AuthenticationUrl = authUrl;
 
-            c.Save(conx);
+            config.Save(conx);
         }
 
         /// <summary>

@@ -7,8 +7,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
-using Microsoft.Win32;
-
 using Zalvario.Meep.Connector.Nvoicepay.Http;
 
 namespace Zalvario.Meep.Connector.Nvoicepay

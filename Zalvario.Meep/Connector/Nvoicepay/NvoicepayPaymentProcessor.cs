@@ -37,13 +37,13 @@ namespace Zalvario.Meep.Connector.Nvoicepay
             // failure must not overwrite it with the error message.
             var fileStatusHasBeenSet = false;
             // Make sure the connection string has MultipleActiveResultSets = true
-            var scsx = new SqlConnectionStringBuilder(connectionString);
+            var builder = new SqlConnectionStringBuilder(connectionString);
             // The original catalog is kept as the GP database name before the connection is
             // switched to the company database.
-            var gpDb = scsx.InitialCatalog;
-            scsx.InitialCatalog = dbName;
-            scsx.MultipleActiveResultSets = true;
-            connectionString = scsx.ToString();
+            var gpDb = builder.InitialCatalog;
+            builder.InitialCatalog = dbName;
+            builder.MultipleActiveResultSets = true;
+            connectionString = builder.ToString();
 
             try
             {
@@ -54,8 +54,8 @@ namespace Zalvario.Meep.Connector.Nvoicepay
                     var remoteId = Configuration.GetRemoteId(conx, fileId);
 
                     var config = new Configuration(remoteId);
-                    if (!config.GetAndValidateConfiguration(connectionString, dbName, out var cfgMessage))
-                        throw new Exception(cfgMessage);
+                    if (!config.GetAndValidateConfiguration(connectionString, dbName, out var message))
+                        throw new Exception(message);
 
                     var batch = Batch.Get(conx, fileId, dbName, gpDb, config.Company.FunctionalCurrencyCode);
                     if (!batch.Payments.Any())
@@ -75,8 +75,8 @@ namespace Zalvario.Meep.Connector.Nvoicepay
 
                     using (var memoryStream = new MemoryStream())
                     {
-                        if (!batch.Serialize(out var doc, out cfgMessage))
-                            throw new Exception(cfgMessage);
+                        if (!batch.Serialize(out var doc, out message))
+                            throw new Exception(message);
                         doc.Save(memoryStream);
                         // The stream is rewound twice: once for the local copy and once more for
                         // the upload. Without the second rewind, nothing would be left to send.
@@ -90,10 +90,10 @@ namespace Zalvario.Meep.Connector.Nvoicepay
 
                         memoryStream.Position = 0;
 
-                        var uploadBatchResponse = HttpConnector.SendPaymentBatch(config, fileName, memoryStream, out cfgMessage);
+                        var uploadBatchResponse = HttpConnector.SendPaymentBatch(config, fileName, memoryStream, out message);
 
-                        if (uploadBatchResponse == null || !uploadBatchResponse.IsSuccessful(out cfgMessage))
-                            throw new Exception(cfgMessage);
+                        if (uploadBatchResponse == null || !uploadBatchResponse.IsSuccessful(out message))
+                            throw new Exception(message);
 
                         fileStatusHasBeenSet = true;
 
@@ -137,8 +137,8 @@ namespace Zalvario.Meep.Connector.Nvoicepay
                 if (_batchStatusResponseTask == null || _batchStatusResponseTask.IsCompleted)
                 {
                     // Make sure the connection string has MultipleActiveResultSets = true
-                    var scsx2 = new SqlConnectionStringBuilder(connectionString) { InitialCatalog = dbName, MultipleActiveResultSets = true };
-                    connectionString = scsx2.ToString();
+                    var builder = new SqlConnectionStringBuilder(connectionString) { InitialCatalog = dbName, MultipleActiveResultSets = true };
+                    connectionString = builder.ToString();
 
                     using (var conx = ConnectionFactory.GetConnection(connectionString))
                     {
@@ -419,11 +419,11 @@ namespace Zalvario.Meep.Connector.Nvoicepay
             // distinct problem reports its message, while two or more report "Multiple errors".
             var problems = new Dictionary<int, string>();
 
-            foreach (NvoicepayPaymentStatus prmt in NvoicepayPaymentStatus.GetPayments(jsonResponse))
+            foreach (NvoicepayPaymentStatus paymentStatus in NvoicepayPaymentStatus.GetPayments(jsonResponse))
             {
-                var responseCode = Payment.HandleResponse(conx, fileId, fundingType, prmt, out string message2);
+                var responseCode = Payment.HandleResponse(conx, fileId, fundingType, paymentStatus, out string paymentMessage);
                 if (responseCode != 0 && !problems.ContainsKey(responseCode))
-                    problems.Add(responseCode, message2);
+                    problems.Add(responseCode, paymentMessage);
             }
 
             if (problems.Count == 1)

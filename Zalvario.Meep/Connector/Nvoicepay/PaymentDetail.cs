@@ -118,9 +118,7 @@ namespace Zalvario.Meep.Connector.Nvoicepay
             using (var cmd = sqlConnection.CreateCommand())
             {
                 cmd.CommandText = $"SELECT COUNT(*) FROM sys.objects WHERE name = '{CustomTvf}' AND type in (N'IF', N'TF', N'FT')";
-                var scalar = cmd.ExecuteScalar();
-                int count = (int)scalar;
-                return count != 0;
+                return (int)cmd.ExecuteScalar() != 0;
             }
         }
 

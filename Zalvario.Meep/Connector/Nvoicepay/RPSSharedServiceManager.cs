@@ -5,7 +5,6 @@ using RPSMiddlewareClient;
 using RpsMiddlewareClient.DataContracts;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static Zalvario.Meep.Connector.Nvoicepay.Http.GetPaymentsResponse;
 
 namespace Zalvario.Meep.Connector.Nvoicepay
 {
@@ -26,18 +25,18 @@ namespace Zalvario.Meep.Connector.Nvoicepay
                 .Log(System.Diagnostics.EventLogEntryType.Information, DiagnosticLog.Destinations.Database, EventLogger.Verbosity.Debug);
             try
             {
-                var secConfig = "RPSClientConfig";
+                var configKey = "RPSClientConfig";
                 using (var connection = ConnectionFactory.GetConnection(connectionString))
                 {
-                    var vendorHelper = DynamicConfiguration.GetObject<RPSSharedServiceManager>(connection, secConfig);
+                    var rpsConfig = DynamicConfiguration.GetObject<RPSSharedServiceManager>(connection, configKey);
 
                     RPSMiddlewareClient.RpsMiddlewareClient.InitializeClient(new Config()
                     {
-                        MIDEnrollmentGUID = vendorHelper.RPSEnrolmentGuid,
-                        OcpApimSubscriptionKey = vendorHelper.Production ? OcpApimSubscriptionKeyProduction : OcpApimSubscriptionKeyDevelopment,
-                        RpsMiddlewareURL = vendorHelper.Production ? RPSProductionURL : RPSDevelopmentURL
+                        MIDEnrollmentGUID = rpsConfig.RPSEnrolmentGuid,
+                        OcpApimSubscriptionKey = rpsConfig.Production ? OcpApimSubscriptionKeyProduction : OcpApimSubscriptionKeyDevelopment,
+                        RpsMiddlewareURL = rpsConfig.Production ? RPSProductionURL : RPSDevelopmentURL
                     });
-                    Tuple<string, string> status = RPSMiddlewareClient.RpsMiddlewareClient.ActualizePaymentBatch(batchId, vendorHelper.Production ? ErpCallTypeProduction : ErpCallTypeDevelopment);
+                    Tuple<string, string> status = RPSMiddlewareClient.RpsMiddlewareClient.ActualizePaymentBatch(batchId, rpsConfig.Production ? ErpCallTypeProduction : ErpCallTypeDevelopment);
 
                     if (status.Item1.ToUpper() == "ERROR")
                     {

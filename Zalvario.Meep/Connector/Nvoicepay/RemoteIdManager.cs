@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 
-using NvoicepayDeployment = Zalvario.Meep.Connector.Nvoicepay.NvoicepayDeployment;
-
 namespace Zalvario.Meep.Connector.Nvoicepay
 {
     public class RemoteIdManager : IRemoteIdManager

@@ -21,7 +21,7 @@ namespace Zalvario.Meep.Connector.Nvoicepay
             return locations;
         }
 
-        // Fowards the request from the connector's user interface to the bank portal
+        // Forwards the request from the connector's user interface to the bank portal
         public async Task<string> OutstandingChecksReportAsync(string connectionString, string dbName, DateTime fromDate, DateTime toDate, CancellationToken cancellationToken, int pollingRate)
         {
             try
@@ -39,7 +39,7 @@ namespace Zalvario.Meep.Connector.Nvoicepay
             }
         }
 
-        // Fowards the request from the connector's user interface to the bank portal
+        // Forwards the request from the connector's user interface to the bank portal
         public async Task<string> UnprocessedNvpMastercardTransactionsReportAsync(string connectionString, string dbName, DateTime fromDate, DateTime toDate, CancellationToken cancellationToken, int pollingRate)
         {
             try
@@ -58,7 +58,7 @@ namespace Zalvario.Meep.Connector.Nvoicepay
         }
 
 
-        // Fowards the request from the connector's user interface to the bank portal
+        // Forwards the request from the connector's user interface to the bank portal
         public async Task<string> VendorPaymentMethodAsync(string connectionString, string dbName, DateTime fromDate, DateTime toDate, CancellationToken cancellationToken, int pollingRate)
         {
             try

@@ -62,16 +62,14 @@ namespace Zalvario.Meep.Connector.Nvoicepay.Http
 			ConfigureHttpClient(config);
 			HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, AuthorizationPath);
 			httpRequestMessage.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-			HttpRequestMessage httpRequestMessage2 = httpRequestMessage;
-			List<KeyValuePair<string, string>> list = new List<KeyValuePair<string, string>>();
-			list.Add(new KeyValuePair<string, string>("client_id", config.ClientId));
-			list.Add(new KeyValuePair<string, string>("client_secret", config.ClientSecret));
-			list.Add(new KeyValuePair<string, string>("grant_type", "client_credentials"));
-			FormUrlEncodedContent formUrlEncodedContent = new FormUrlEncodedContent(list);
-			httpRequestMessage2.Content = formUrlEncodedContent;
+			List<KeyValuePair<string, string>> credentials = new List<KeyValuePair<string, string>>();
+			credentials.Add(new KeyValuePair<string, string>("client_id", config.ClientId));
+			credentials.Add(new KeyValuePair<string, string>("client_secret", config.ClientSecret));
+			credentials.Add(new KeyValuePair<string, string>("grant_type", "client_credentials"));
+			httpRequestMessage.Content = new FormUrlEncodedContent(credentials);
 			// Blocks on the result, so a caller on a thread with a synchronization context can
 			// deadlock here.
-			HttpResponseMessage httpResponseMessage = HttpAuthorizationClient.SendAsync(httpRequestMessage2).Result;
+			HttpResponseMessage httpResponseMessage = HttpAuthorizationClient.SendAsync(httpRequestMessage).Result;
 			if (!httpResponseMessage.IsSuccessStatusCode)
 			{
 				// Only the reason phrase is kept; the response body of a failed token request is
@@ -91,7 +89,6 @@ namespace Zalvario.Meep.Connector.Nvoicepay.Http
 			HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, ApiPathPrefix + PostPaymentBatch);
 			httpRequestMessage.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 			httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Configuration.AccessToken);
-			HttpRequestMessage httpRequestMessage2 = httpRequestMessage;
 			MultipartFormDataContent multipartFormDataContent = new MultipartFormDataContent();
 			// FileName carries the name without its extension, while the Payload part keeps the
 			// full file name.
@@ -107,9 +104,8 @@ namespace Zalvario.Meep.Connector.Nvoicepay.Http
 				FileName = fileName
 			};
 			multipartFormDataContent.Add(streamContent, "Payload");
-			httpRequestMessage2.Content = multipartFormDataContent;
-			HttpRequestMessage request = httpRequestMessage2;
-			HttpResponseMessage httpResponseMessage = HttpClient.SendAsync(request).Result;
+			httpRequestMessage.Content = multipartFormDataContent;
+			HttpResponseMessage httpResponseMessage = HttpClient.SendAsync(httpRequestMessage).Result;
 			if (!httpResponseMessage.IsSuccessStatusCode)
 			{
 				string content = httpResponseMessage.Content.ReadAsStringAsync().Result;
@@ -156,15 +152,15 @@ namespace Zalvario.Meep.Connector.Nvoicepay.Http
 		{
 			try
 			{
-				string obj = await FetchBatchData(PostGetInvoiceBatch, config, batch);
-				string item = JObject.Parse(obj)["status"].Value<string>();
-				if (item.Equals("ReturnFileReady"))
+				string batchResponse = await FetchBatchData(PostGetInvoiceBatch, config, batch);
+				string status = JObject.Parse(batchResponse)["status"].Value<string>();
+				if (status.Equals("ReturnFileReady"))
 				{
-					string obj2 = await FetchBatchData(PostGetReturnFile, config, batch);
+					string returnFile = await FetchBatchData(PostGetReturnFile, config, batch);
 					// The two raw response bodies are spliced as text into one document under
 					// BatchResponse and PaymentsResponse, so both must be valid JSON objects or
 					// arrays.
-					JObject jObject = JObject.Parse("{" + Environment.NewLine + "\"BatchResponse\":" + obj + "," + Environment.NewLine + "\"PaymentsResponse\":" + obj2 + Environment.NewLine + "}");
+					JObject jObject = JObject.Parse("{" + Environment.NewLine + "\"BatchResponse\":" + batchResponse + "," + Environment.NewLine + "\"PaymentsResponse\":" + returnFile + Environment.NewLine + "}");
 					// A return file with payments under neither the custom nor the standard path
 					// is reported as voided.
 					if (jObject.SelectToken("$.PaymentsResponse.CustomReturnFile.Payments") == null && jObject.SelectToken("$.PaymentsResponse.ReturnFile.Payments.Payment") == null)
@@ -181,10 +177,10 @@ namespace Zalvario.Meep.Connector.Nvoicepay.Http
 						Result = jObject
 					};
 				}
-				if (item.Equals("ValidationError"))
+				if (status.Equals("ValidationError"))
 				{
-					string obj3 = await FetchBatchData(PostListInvoices, config, batch);
-					JObject result = JObject.Parse("{" + Environment.NewLine + "\"BatchResponse\":" + obj + "," + Environment.NewLine + "\"PaymentsFromBatch\":" + obj3 + Environment.NewLine + "}");
+					string invoices = await FetchBatchData(PostListInvoices, config, batch);
+					JObject result = JObject.Parse("{" + Environment.NewLine + "\"BatchResponse\":" + batchResponse + "," + Environment.NewLine + "\"PaymentsFromBatch\":" + invoices + Environment.NewLine + "}");
 					return new BatchStatusResponse
 					{
 						Status = RemoteBatchStatus.Invalid,
@@ -438,16 +434,16 @@ namespace Zalvario.Meep.Connector.Nvoicepay.Http
 			// The prefix is overwritten on every call, so it always reflects the last
 			// configuration passed.
 			ApiPathPrefix = restOfUrl;
-			if (!Utils.ParseUrl(config.AuthenticationUrl, out var baseUri2, out restOfUrl))
+			if (!Utils.ParseUrl(config.AuthenticationUrl, out var authenticationBaseUri, out restOfUrl))
 			{
 				throw new Exception("Authentication URL is invalid (" + config.AuthenticationUrl + ")");
 			}
-			if (HttpAuthorizationClient?.BaseAddress != baseUri2)
+			if (HttpAuthorizationClient?.BaseAddress != authenticationBaseUri)
 			{
 				HttpAuthorizationClient?.Dispose();
 				HttpAuthorizationClient = new HttpClient
 				{
-					BaseAddress = baseUri2
+					BaseAddress = authenticationBaseUri
 				};
 			}
 			// An empty path in the authentication URL keeps the current authorization path, which
