@@ -1,4 +1,3 @@
-using Zalvario.Meep;
 using System;
 using System.Data.SqlClient;
 using System.IO;
@@ -41,7 +40,7 @@ namespace Zalvario.Meep.Connector.Avid {
       var builder = new SqlConnectionStringBuilder(connectionString);
       // The initial catalog of the incoming connection string is the database whose config file
       // LoadConfiguration looks for.
-      var systemDatabase = builder.InitialCatalog;
+      var initialCatalog = builder.InitialCatalog;
       try {
         // Open the system database, through the generic connector. Generic Deployment already
         // create the MEEP_GenericConfiguration table in the system database. 
@@ -49,7 +48,7 @@ namespace Zalvario.Meep.Connector.Avid {
           conx.Open();
           // Remembered so the vendor objects below are created in this database after the switch
           // to the system database.
-          var currentDataase = conx.Database;
+          var currentDatabase = conx.Database;
           conx.ChangeDatabase(Connector.SystemDatabase);
 
           // The configuration table and its company-delete trigger go in the system database, not
@@ -60,9 +59,9 @@ namespace Zalvario.Meep.Connector.Avid {
 
           // Must run while still in the system database and before switching back, since it is
           // given the company database name.
-          LoadGlobalConfiguration(conx, currentDataase);
+          LoadGlobalConfiguration(conx, currentDatabase);
           // Everything from here on is created in the company database that was current on entry.
-          conx.ChangeDatabase(currentDataase); // back the the selected database
+          conx.ChangeDatabase(currentDatabase); // back to the selected database
 
           // Vendor triggers
           CreateDefaultTriggerVendorInsert(conx);
@@ -76,7 +75,7 @@ namespace Zalvario.Meep.Connector.Avid {
           CleanupOldConfiguration(conx);
 
           // Load the configuration, if possible
-          LoadConfiguration(conx, systemDatabase);
+          LoadConfiguration(conx, initialCatalog);
         } // END connection lifespan
 
         // Any exception from any step is turned into the message and a false result; steps already

@@ -77,7 +77,7 @@ namespace Zalvario.Meep.Connector.Avid {
 
 
     /// <summary>
-    ///   Payment detail lines (invoices, debit memos, prepayemtns, returns)
+    ///   Payment detail lines (invoices, debit memos, prepayments, returns)
     /// </summary>
     public IEnumerable<AvidOutPayment> Payments { get; set; }
 
@@ -131,15 +131,15 @@ namespace Zalvario.Meep.Connector.Avid {
     /// </summary>
     /// <returns></returns>
     private XElement SerializeBank() {
-      var invoiceRoot = new XElement("Bank"
+      var bank = new XElement("Bank"
         , Utils.OptionalXElement("AccountNumber", AccountNumber)
         , Utils.OptionalXElement("RoutingNumber", RoutingNumber)
         );
       foreach (var payment in Payments) {
-        invoiceRoot.Add(payment.Serialize());
+        bank.Add(payment.Serialize());
       }
 
-      return invoiceRoot;
+      return bank;
     } // END method SerializeBank
 
 
@@ -156,12 +156,12 @@ namespace Zalvario.Meep.Connector.Avid {
 
       // Without AvidXchange.xsd beside the assembly, validation is skipped and always passes.
       if (File.Exists(schemaFile)) {
-        XmlSchemaSet xsdMarketing = new XmlSchemaSet();
+        XmlSchemaSet schema = new XmlSchemaSet();
         using (var xsdStream = new FileStream(schemaFile, FileMode.Open, FileAccess.Read))
         using (var xsdReader = XmlReader.Create(xsdStream))
-          xsdMarketing.Add(null, xsdReader);
+          schema.Add(null, xsdReader);
 
-        xml.Validate(xsdMarketing, (o, e) => {
+        xml.Validate(schema, (o, e) => {
           // Each error overwrites the last, so only the final validation error is reported.
           message = "XML validation error: " + e.Message;
         }
@@ -246,7 +246,7 @@ namespace Zalvario.Meep.Connector.Avid {
           if (reader.Read()) {
             // Every text column except PayerId and CheckbookId is wrapped in isnull, so only those
             // two or the batch number can make a cast fail.
-            var line = new AvidOutBatch {
+            var batch = new AvidOutBatch {
               DbName = dbName
               , PmtFileRcdId = (int)reader["PmtFileRcdId"]
               , GpBatchNumber = ((string)reader["GpBatchNumber"]).Trim()
@@ -271,8 +271,8 @@ namespace Zalvario.Meep.Connector.Avid {
             reader.Close();
 
             // ToList materializes payments now, so Validate and Serialize iterate the same list.
-            line.Payments = AvidOutPayment.GetPayments(sqlConnection, line.PmtFileRcdId, dbName).ToList();
-            return line;
+            batch.Payments = AvidOutPayment.GetPayments(sqlConnection, batch.PmtFileRcdId, dbName).ToList();
+            return batch;
           } // END if there is a line
           else {
             reader.Close();

@@ -7,7 +7,7 @@ using System.Xml.Linq;
 namespace Zalvario.Meep.Connector.Avid {
 
   /// <summary>
-  ///   Single invoice to send in a a batch.
+  ///   Single invoice to send in a batch.
   /// </summary>
   class AvidOutInvoice {
 
@@ -32,7 +32,7 @@ namespace Zalvario.Meep.Connector.Avid {
     public decimal GrossAmount { get; set; }
 
     /// <summary>
-    /// Amaount after discounts are applied
+    /// Amount after discounts are applied
     /// </summary>
     public decimal NetAmount { get; set; }
 

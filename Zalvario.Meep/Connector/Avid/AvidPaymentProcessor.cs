@@ -18,7 +18,7 @@ namespace Zalvario.Meep.Connector.Avid
 	internal class AvidPaymentProcessor : IPaymentProcessor
 	{
 		private Task<BatchStatusResponse> _batchStatusResponseTask;
-		private Task<Configuration> _GetConfigurationTask;
+		private Task<Configuration> _getConfigurationTask;
 
 		private const string ProcessPaymentResponseFile = "Process AvidXchange Payment Response File";
 		private const string RunningAsync = "Running Async";
@@ -49,7 +49,7 @@ namespace Zalvario.Meep.Connector.Avid
 				// caught below, which marks the file as Error.
 				var config = Configuration.GetAndValidateConfiguration(connectionString, dbName).Result;
 
-				using (var conx = ConnectionFactory.GetConnection((connectionString)))
+				using (var conx = ConnectionFactory.GetConnection(connectionString))
 				{
 					conx.Open();
 
@@ -95,8 +95,8 @@ namespace Zalvario.Meep.Connector.Avid
 						// return an empty payload.
 						memory.Position = 0;
 
-						var payment = new StreamReader(memory);
-						paymentFileSent = HttpConnector.SendPaymentBatch(config, payment.ReadToEnd(), out result);
+						var reader = new StreamReader(memory);
+						paymentFileSent = HttpConnector.SendPaymentBatch(config, reader.ReadToEnd(), out result);
 
 						if (!paymentFileSent)
 						{
@@ -153,30 +153,30 @@ namespace Zalvario.Meep.Connector.Avid
 					var builder = new SqlConnectionStringBuilder(connectionString) { InitialCatalog = dbName, MultipleActiveResultSets = true };
 					connectionString = builder.ToString();
 
-					if (_GetConfigurationTask == null)
+					if (_getConfigurationTask == null)
 					{
-						_GetConfigurationTask = Configuration.GetAndValidateConfiguration(connectionString, dbName);
+						_getConfigurationTask = Configuration.GetAndValidateConfiguration(connectionString, dbName);
 
 						errorMessage = RunningAsync;
 						return false;
 					}
 
-					if (!_GetConfigurationTask.IsCompleted)
+					if (!_getConfigurationTask.IsCompleted)
 					{
 						errorMessage = RunningAsync;
 						return false;
 					}
 
-					if (_GetConfigurationTask.Exception != null)
+					if (_getConfigurationTask.Exception != null)
 					{
-						var ex = _GetConfigurationTask.Exception;
+						var ex = _getConfigurationTask.Exception;
 						// The task is cleared before rethrowing so the next call starts a fresh
 						// configuration load instead of rethrowing the same fault forever.
-						_GetConfigurationTask = null;
+						_getConfigurationTask = null;
 						throw ex;
 					}
 
-					var config = _GetConfigurationTask.Result;
+					var config = _getConfigurationTask.Result;
 
 					using (var conx = ConnectionFactory.GetConnection(connectionString))
 					{
@@ -212,7 +212,7 @@ namespace Zalvario.Meep.Connector.Avid
 						{
 							// Both tasks are reset so the next call restarts from the
 							// configuration load.
-							_GetConfigurationTask = null;
+							_getConfigurationTask = null;
 							_batchStatusResponseTask = null;
 							throw new Exception(exception.InnerException?.Message ?? exception.Message);
 						}
@@ -220,7 +220,7 @@ namespace Zalvario.Meep.Connector.Avid
 						var batchStatusResponse = _batchStatusResponseTask.Result;
 						// Tasks are cleared before processing so the finally block releases the
 						// lock and the next call begins a new cycle.
-						_GetConfigurationTask = null;
+						_getConfigurationTask = null;
 						_batchStatusResponseTask = null;
 
 						return ProcessBatchStatusResponse(fileId, ref errorMessage, batchStatusResponse, conx, paymentFile, config);
@@ -399,24 +399,24 @@ namespace Zalvario.Meep.Connector.Avid
 		/// </summary>
 		private static void ProcessIndividualPayments(SqlConnection conx, int fileId, GetPaymentsResponse response, out string message)
 		{
-			var htNonZeroResultIds = new Dictionary<int, string>();
+			var nonZeroResultIds = new Dictionary<int, string>();
 
 			// A response with no Items list would throw here.
 			foreach (var paymentStatus in response.Items)
 			{
 				var result = Payment.HandleResponse(conx, new AvidPaymentStatus(paymentStatus), out var returnMessage);
 
-				if (result != 0 && !htNonZeroResultIds.ContainsKey(result))
+				if (result != 0 && !nonZeroResultIds.ContainsKey(result))
 				{
-					htNonZeroResultIds.Add(result, returnMessage);
+					nonZeroResultIds.Add(result, returnMessage);
 				}
 			}
 
-			if (htNonZeroResultIds.Count == 1)
+			if (nonZeroResultIds.Count == 1)
 			{
-				message = htNonZeroResultIds.Values.First();
+				message = nonZeroResultIds.Values.First();
 			}
-			else if (htNonZeroResultIds.Count > 1)
+			else if (nonZeroResultIds.Count > 1)
 			{
 				message = "Multiple errors";
 			}
@@ -428,7 +428,7 @@ namespace Zalvario.Meep.Connector.Avid
 
 		private static bool RecordResponseProcessed(SqlConnection conx, int fileId, string responseFileName, string responseFilePath, int remoteBatchId, ref string errorMessage)
 		{
-			string command =
+			string sqlText =
 				"update dbo.MEEP_PaymentFile" + Environment.NewLine +
 				"    set MEEP_ResponseFileName = @ResponseFileName" + Environment.NewLine +
 				"      , MEEP_ResponseFilePath = @ResponseFilePath" + Environment.NewLine +
@@ -438,17 +438,17 @@ namespace Zalvario.Meep.Connector.Avid
 
 			try
 			{
-				using (var command1 = conx.CreateCommand())
+				using (var command = conx.CreateCommand())
 				{
 					if (conx.State != System.Data.ConnectionState.Open) conx.Open();
-					command1.CommandText = command;
-					command1.Parameters.AddWithValue("@ResponseFileName", responseFileName);
-					command1.Parameters.AddWithValue("@ResponseFilePath", responseFilePath);
-					command1.Parameters.AddWithValue("@RemoteBatchId", remoteBatchId);
-					command1.Parameters.AddWithValue("@fileId", fileId);
+					command.CommandText = sqlText;
+					command.Parameters.AddWithValue("@ResponseFileName", responseFileName);
+					command.Parameters.AddWithValue("@ResponseFilePath", responseFilePath);
+					command.Parameters.AddWithValue("@RemoteBatchId", remoteBatchId);
+					command.Parameters.AddWithValue("@fileId", fileId);
 					// The batch's SELECT @@ROWCOUNT returns the number of rows the update touched;
 					// anything other than exactly one row is reported as a failure.
-					var rowCnt = (int)command1.ExecuteScalar();
+					var rowCnt = (int)command.ExecuteScalar();
 					if (rowCnt != 1)
 					{
 						errorMessage = $"Unexpected response when updating payment file:{rowCnt} rows affected.";
@@ -468,7 +468,7 @@ namespace Zalvario.Meep.Connector.Avid
 
 		private void RecordFileSent(SqlConnection conx, int fileId, string filePath, string fileName, string remoteBatchId)
 		{
-			string command =
+			string sqlText =
 				"update dbo.MEEP_PaymentFile" + Environment.NewLine +
 				"    set MEEP_PaymentFileName = @PaymentFileName" + Environment.NewLine +
 				"      , MEEP_PaymentFilePath = @PaymentFilePath" + Environment.NewLine +
@@ -477,17 +477,17 @@ namespace Zalvario.Meep.Connector.Avid
 				" WHERE MEEP_PmtFileRcdId = @fileId" + Environment.NewLine +
 				" SELECT @@ROWCOUNT" + Environment.NewLine;
 
-			using (var command1 = conx.CreateCommand())
+			using (var command = conx.CreateCommand())
 			{
 				if (conx.State != System.Data.ConnectionState.Open) conx.Open();
-				command1.CommandText = command;
-				command1.Parameters.AddWithValue("@PaymentFileName", fileName);
-				command1.Parameters.AddWithValue("@PaymentFilePath", filePath);
-				command1.Parameters.AddWithValue("@RemoteBatchIdString", remoteBatchId);
-				command1.Parameters.AddWithValue("@fileId", fileId);
+				command.CommandText = sqlText;
+				command.Parameters.AddWithValue("@PaymentFileName", fileName);
+				command.Parameters.AddWithValue("@PaymentFilePath", filePath);
+				command.Parameters.AddWithValue("@RemoteBatchIdString", remoteBatchId);
+				command.Parameters.AddWithValue("@fileId", fileId);
 				// A row count other than one is logged but not thrown, so SendFile still reports
 				// success.
-				var rowCnt = (int)command1.ExecuteScalar();
+				var rowCnt = (int)command.ExecuteScalar();
 				if (rowCnt != 1)
 				{
 					new DiagnosticLog

@@ -83,7 +83,7 @@ from dbo.MEEP_Payment
                         errorMessage = $"Unexpected response when updating payment file:{nRows} rows affected.";
                         return -1;
                     }
-                    errorMessage = pmtStatus.Message; ;
+                    errorMessage = pmtStatus.Message;
                     return pmtStatus.ErrorCode;
                 }
             }

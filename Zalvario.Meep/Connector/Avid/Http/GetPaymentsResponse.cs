@@ -62,7 +62,7 @@ namespace Zalvario.Meep.Connector.Avid.Http
 			Declined = 34,
 		}
 
-			public class Link
+		public class Link
 		{
 			public string Rel { get; set; }
 			public string Href { get; set; }
